@@ -251,3 +251,6 @@ public partial class App : Application
         e.Handled = true;
     }
 }
+
+/// <summary>Почему показан переключатель.</summary>
+public enum ShowReason { Explicit, Corner, Hover, Startup }

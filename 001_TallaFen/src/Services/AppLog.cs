@@ -4,6 +4,8 @@ using System.Text;
 
 namespace TallaFen.Services
 {
+    public enum LogLevel { Info, Success, Warning, Error, Trace }
+
     /// <summary>Журнал событий: текстовый файл по дням. Нужен, когда TallaFen живёт в трее,
     /// а при ошибке диалог никто не увидит.</summary>
     public static class AppLog

@@ -14,3 +14,11 @@ public sealed class RemoteRelease
     public string Built { get; init; } = string.Empty;
     public string PackageUrl { get; init; } = "https://downloads.example/data/tallafen/tallafen.zip";
 }
+
+public enum UpdateStage { Checking, Downloading, Unpacking, Staging, Ready, Failed }
+
+/// <summary>Состояние проверки обновлений для панели инструментов.</summary>
+public enum UpdateCheckState { Idle, Checking, Available, UpToDate, Failed }
+
+/// <summary>Шаг в журнале окна обновления.</summary>
+public enum StepState { Waiting, Running, Done, Failed }
