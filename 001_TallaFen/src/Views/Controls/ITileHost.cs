@@ -21,7 +21,7 @@ public interface ITileHost
     void ShowMenu(WindowTile tile);
     void TileHover(WindowTile tile, bool over);
     void TileDragStart(WindowTile tile, Point grab);
-    /// <param name="screen">Курсор в экранных DIP (для Tiles.PointFromScreen).</param>
+    /// <param name="screen">Курсор в экранных пикселах (для Tiles.PointFromScreen).</param>
     void TileDragOver(WindowTile tile, Point screen);
     /// <summary>Плитку отпустили: новый порядок закрепляется.</summary>
     void TileDragEnd(WindowTile tile);
