@@ -19,6 +19,17 @@ namespace TallaFen.Models
 
         public static event Action? Changed;
 
+        /// <summary>Запуск вместе с Windows: флаг в настройках и сразу в реестре, как в меню трея.</summary>
+        public static bool Autostart
+        {
+            get => Current.Autostart;
+            set
+            {
+                Current.Autostart = value;
+                Services.Autostart.Apply(value);
+            }
+        }
+
         public static void Load()
         {
             try

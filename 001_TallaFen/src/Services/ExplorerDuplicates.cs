@@ -51,7 +51,7 @@ public static class ExplorerDuplicates
 
     private static void Close(nint hwnd)
     {
-        if (Parking.IsParked(hwnd)) Parking.Unpark(hwnd, activate: true);
+        if (Parking.IsParked(hwnd)) Parking.Unpark(hwnd, minimize: true);
         // Posted, not sent: this returns without waiting for the window to close.
         Win32.PostMessage(hwnd, Win32.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
     }
