@@ -1,11 +1,14 @@
 // Stand-in for the Wpf.Ui library (NuGet WPF-UI), which the package registry here does not serve:
 // the controls TallaFen uses, on plain WPF.
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
+using System.Windows.Shell;
 
 [assembly: XmlnsDefinition("http://schemas.lepo.co/wpfui/2022/xaml", "Wpf.Ui.Controls")]
 [assembly: XmlnsDefinition("http://schemas.lepo.co/wpfui/2022/xaml", "Wpf.Ui.Markup")]
@@ -29,6 +32,15 @@ public class FluentWindow : Window
     }
 
     public WindowBackdropType WindowBackdropType { get; set; } = WindowBackdropType.Mica;
+
+    /// <summary>The content takes the caption's place: the window keeps its resize border, its TitleBar is the caption.</summary>
+    public bool ExtendsContentIntoTitleBar
+    {
+        get => WindowChrome.GetWindowChrome(this) is not null;
+        set => WindowChrome.SetWindowChrome(this, value
+            ? new WindowChrome { CaptionHeight = 0, GlassFrameThickness = new Thickness(0, 0, 0, 1), UseAeroCaptionButtons = false }
+            : null);
+    }
 }
 
 /// <summary>A button with an optional icon before its content and an accent or caution look.</summary>
@@ -97,8 +109,53 @@ public class ToggleSwitch : ToggleButton
 {
 }
 
+/// <summary>A text box that shows a grey hint while it is empty.</summary>
 public class TextBox : System.Windows.Controls.TextBox
 {
+    public static readonly DependencyProperty PlaceholderTextProperty = DependencyProperty.Register(
+        nameof(PlaceholderText), typeof(string), typeof(TextBox), new PropertyMetadata("", (d, _) => ((TextBox)d)._hint?.InvalidateVisual()));
+
+    private Hint? _hint;
+    private AdornerLayer? _layer;
+
+    public TextBox()
+    {
+        // The hint is drawn by an adorner; it moves to the adorner layer of wherever the box is loaded.
+        Loaded += (_, _) =>
+        {
+            _layer = AdornerLayer.GetAdornerLayer(this);
+            _layer?.Add(_hint ??= new Hint(this));
+        };
+        Unloaded += (_, _) => _layer?.Remove(_hint);
+    }
+
+    public string PlaceholderText { get => (string)GetValue(PlaceholderTextProperty); set => SetValue(PlaceholderTextProperty, value); }
+
+    protected override void OnTextChanged(System.Windows.Controls.TextChangedEventArgs e)
+    {
+        base.OnTextChanged(e);
+        _hint?.InvalidateVisual();
+    }
+
+    private sealed class Hint : Adorner
+    {
+        private readonly TextBox _box;
+
+        public Hint(TextBox box) : base(box)
+        {
+            _box = box;
+            IsHitTestVisible = false;
+        }
+
+        protected override void OnRender(DrawingContext dc)
+        {
+            if (_box.Text.Length > 0) return;
+            var text = new FormattedText(_box.PlaceholderText, CultureInfo.CurrentUICulture, _box.FlowDirection,
+                new Typeface(_box.FontFamily, _box.FontStyle, _box.FontWeight, _box.FontStretch), _box.FontSize,
+                Brushes.Gray, VisualTreeHelper.GetDpi(_box).PixelsPerDip);
+            dc.DrawText(text, new Point(_box.BorderThickness.Left + _box.Padding.Left + 2, (_box.ActualHeight - text.Height) / 2));
+        }
+    }
 }
 
 /// <summary>A glyph of the Segoe Fluent Icons font.</summary>
@@ -130,7 +187,7 @@ public class ImageIcon : System.Windows.Controls.Image
 {
 }
 
-/// <summary>A window's title bar: its title, and the content placed in it on the right.</summary>
+/// <summary>A window's title bar: its icon and title, the content placed in it on the right, then minimise and close.</summary>
 [ContentProperty(nameof(TrailingContent))]
 public class TitleBar : System.Windows.Controls.DockPanel
 {
@@ -138,12 +195,18 @@ public class TitleBar : System.Windows.Controls.DockPanel
         nameof(Title), typeof(string), typeof(TitleBar), new PropertyMetadata("", (d, e) => ((TitleBar)d)._title.Text = (string)e.NewValue));
 
     private readonly System.Windows.Controls.TextBlock _title = new() { Margin = new Thickness(12, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center };
+    private readonly System.Windows.Controls.ContentPresenter _icon = new() { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
     private readonly System.Windows.Controls.ContentPresenter _trailing = new();
 
     public TitleBar()
     {
+        // Right-docked children line up from the edge inwards: close, minimise, then the trailing content.
+        Caption("\uE8BB", w => w.Close());
+        Caption("\uE921", w => w.WindowState = WindowState.Minimized);
         SetDock(_trailing, System.Windows.Controls.Dock.Right);
         Children.Add(_trailing);
+        SetDock(_icon, System.Windows.Controls.Dock.Left);
+        Children.Add(_icon);
         Children.Add(_title);
         // Dragging the bar moves the window.
         MouseLeftButtonDown += (_, e) =>
@@ -155,6 +218,21 @@ public class TitleBar : System.Windows.Controls.DockPanel
     public string Title { get => (string)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
 
     public object? TrailingContent { get => _trailing.Content; set => _trailing.Content = value; }
+
+    public object? Icon { get => _icon.Content; set => _icon.Content = value; }
+
+    private void Caption(string glyph, Action<Window> action)
+    {
+        var button = new System.Windows.Controls.Button
+        {
+            Content = glyph, Width = 46, FontSize = 10, Background = Brushes.Transparent, BorderThickness = new Thickness(0),
+            FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"),
+        };
+        button.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "TextFillColorPrimaryBrush");
+        button.Click += (_, _) => { if (Window.GetWindow(this) is { } window) action(window); };
+        SetDock(button, System.Windows.Controls.Dock.Right);
+        Children.Add(button);
+    }
 }
 
 /// <summary>Wpf.Ui's message box window; TallaFen only names it.</summary>
