@@ -13,6 +13,11 @@ public partial class MainWindow
     /// <summary>Строки панели настроек: заголовки разделов, переключатели, строки списков.</summary>
     private sealed partial class aq
     {
+        public AppSettings s = null!;
+        public MainWindow nb = null!;
+        /// <summary>Колонка, в которую сейчас кладутся строки.</summary>
+        public StackPanel host = null!;
+
         /// <summary>
         /// Turning the tray off while the floating button is hidden forces the button back on, so
         /// the two are never both off.
@@ -144,6 +149,29 @@ public partial class MainWindow
             FontSize = 11.5,
             TextWrapping = TextWrapping.Wrap,
             Foreground = (Brush)nb.FindResource("TextFillColorTertiaryBrush"),
+        };
+    }
+
+    /// <summary>Схема экрана с четырьмя кнопками активных углов.</summary>
+    private FrameworkElement CornerScreen(double width, double height)
+    {
+        var picker = new CornerPicker { s = Settings.Current, width = width, owner = this, screen = new Grid() };
+        // Each button rounds its outer corner like the frame, and its inner one more.
+        picker.AddCorner(HorizontalAlignment.Left, VerticalAlignment.Top, new CornerRadius(5, 0, 12, 0), picker.GetTopLeft, picker.SetTopLeft);
+        picker.AddCorner(HorizontalAlignment.Right, VerticalAlignment.Top, new CornerRadius(0, 5, 0, 12), picker.GetTopRight, picker.SetTopRight);
+        picker.AddCorner(HorizontalAlignment.Left, VerticalAlignment.Bottom, new CornerRadius(0, 12, 0, 5), picker.GetBottomLeft, picker.SetBottomLeft);
+        picker.AddCorner(HorizontalAlignment.Right, VerticalAlignment.Bottom, new CornerRadius(12, 0, 5, 0), picker.GetBottomRight, picker.SetBottomRight);
+        return new Border
+        {
+            Width = width,
+            Height = height,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            CornerRadius = new CornerRadius(7),
+            BorderThickness = new Thickness(2),
+            Padding = new Thickness(2),
+            BorderBrush = (Brush)FindResource("CardStrokeColorDefaultBrush"),
+            Background = (Brush)FindResource("RowBrush"),
+            Child = picker.screen,
         };
     }
 

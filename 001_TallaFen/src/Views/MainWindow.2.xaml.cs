@@ -7,7 +7,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using TallaFen.App;
 using TallaFen.Core;
 using TallaFen.Models;
 using TallaFen.Native;
@@ -131,6 +130,14 @@ public partial class MainWindow : FluentWindow, ITileHost
         _sizeDemoTimer.Tick += (_, _) => HideHover();
     }
 
+    /// <summary>Всплывающее окно открылось: большое превью уходит, а в ленте окно встаёт вплотную справа от рельсы.</summary>
+    private void OnDockPopupOpened(object? sender, EventArgs e)
+    {
+        HideHover();
+        // BuildSettings offsets the settings popup from its toolbar button, which the strip hides.
+        if (_railOn && sender is System.Windows.Controls.Primitives.Popup popup) popup.HorizontalOffset = 0;
+    }
+
     /// <summary>Док-меню закрывается щелчком мыши вне его и вне рельсы.</summary>
     private void WatchDockMenu()
     {
@@ -176,7 +183,7 @@ public partial class MainWindow : FluentWindow, ITileHost
         PlaceDock();
 
         // Пусть Windows докрутит новое место рельсы до конца, — и пере-снимаем превью.
-        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () => UpdateThumbnails(redraw: true));
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () => UpdateThumbnails(true));
     }
 
     /// <summary>Пользователь довёл перетаскивание края рельсы.</summary>
@@ -191,6 +198,12 @@ public partial class MainWindow : FluentWindow, ITileHost
     }
 
     #endregion
+
+    /// <summary>Сообщение, которым оболочка извещает док-панель (ABN_*).</summary>
+    private static readonly int AppBarMessage = Win32.RegisterWindowMessage("TallaFenAppBar");
+
+    /// <summary>Explorer перезапустился и заново создал панель задач.</summary>
+    private static readonly int TaskbarCreated = Win32.RegisterWindowMessage("TaskbarCreated");
 
     /// <summary>Обработчик сообщений окна: уведомления панели задач и сообщения док-панели.</summary>
     private nint? DockMessage(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
@@ -294,53 +307,54 @@ public partial class MainWindow : FluentWindow, ITileHost
 
         // Null until the first Column call, which must come before any rows are added.
         StackPanel host = null;     // в какую колонку кладутся строки
+        var rows = new aq { s = s, nb = this };
         void Column(int n, int span = 1)
         {
             // Column numbers fold onto the columns that exist, so with one column every group
             // lands in column 0.
-            host = columns[n % columnCount];
+            host = rows.host = columns[n % columnCount];
         }
         Column(0, 0);
-        Head(Loc.T("SetSwitcher"));
-        Check("SetLive", "SetLiveTip", () => s.Live, v => s.Live = v);
-        Check("AutoHide", "SetAutoHideTip", () => s.AutoHide, v => s.AutoHide = v);
-        Check("Topmost", "TopmostTip", () => s.Topmost, v => s.Topmost = v);
-        Check("BigTitlesAll", "BigTitlesTip", () => s.BigTitlesAll, SetBigTitles);
-        Check("Dedup", "DedupTip", () => s.Dedup, v => s.Dedup = v);
+        rows.AddSection(Loc.T("SetSwitcher"));
+        rows.AddToggle("SetLive", "SetLiveTip", () => s.LiveMinimized, v => s.LiveMinimized = v);
+        rows.AddToggle("AutoHide", "SetAutoHideTip", () => s.AutoHide, v => s.AutoHide = v);
+        rows.AddToggle("Topmost", "TopmostTip", () => s.Topmost, v => s.Topmost = v);
+        rows.AddToggle("BigTitlesAll", "BigTitlesTip", () => s.BigTitles, SetBigTitles);
+        rows.AddToggle("Dedup", "DedupTip", () => s.CloseDuplicateFolders, v => s.CloseDuplicateFolders = v);
 
         Column(0, 0);
-        Head(Loc.T("SetOrder"));
-        Check("SetKeepGrouped", "SetKeepGroupedTip", () => s.KeepGrouped, v => s.KeepGrouped = v);
+        rows.AddSection(Loc.T("SetOrder"));
+        rows.AddToggle("SetKeepGrouped", "SetKeepGroupedTip", () => s.KeepGrouped, v => s.KeepGrouped = v);
 
-        Head(Loc.T("SetMonitors"), first: false);
-        Check("SetFollowMouse", "SetFollowMouseTip", () => s.FollowMouse, v => s.FollowMouse = v);
-
-        Column(1, 1);
-        Head(Loc.T("SetFab"));
-        Check("SetShowFab", "SetShowFabTip", () => s.ShowFab, v => s.ShowFab = v);
-        Check("SetSnap", "SetSnapTip", () => s.SnapToEdge, v => s.SnapToEdge = v);
-        Check("SetTuck", "SetTuckTip", () => s.TuckOnShow, v => s.TuckOnShow = v);
-        Check("SetHover", "SetHoverTip", () => s.HoverAnywhere, v => s.HoverAnywhere = v);
+        rows.AddSection(Loc.T("SetMonitors"), first: false);
+        rows.AddToggle("SetFollowMouse", "SetFollowMouseTip", () => s.FollowMouse, v => s.FollowMouse = v);
 
         Column(1, 1);
-        Head(Loc.T("SetCorners"));
+        rows.AddSection(Loc.T("SetFab"));
+        rows.AddToggle("SetShowFab", "SetShowFabTip", () => s.ShowFab, v => s.ShowFab = v);
+        rows.AddToggle("SetSnap", "SetSnapTip", () => s.Snap, v => s.Snap = v);
+        rows.AddToggle("SetTuck", "SetTuckTip", () => s.Tuck, v => s.Tuck = v);
+        rows.AddToggle("SetHover", "SetHoverTip", () => s.HoverOpen, v => s.HoverOpen = v);
+
+        Column(1, 1);
+        rows.AddSection(Loc.T("SetCorners"));
         // Картинкой — проще увидеть, что куда относится, чем по двум одинаковым числам.
         var cornerRow = new Grid { Margin = new Thickness(0, 2, 0, 2) };
         cornerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(132) });
         cornerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         cornerRow.Children.Add(CornerScreen(120, 72));
-        TextBlock cornerTip = Tip(Loc.T("SetCornersTip"));
+        TextBlock cornerTip = rows.Hint(Loc.T("SetCornersTip"));
         Grid.SetColumn(cornerTip, 1);
         cornerRow.Children.Add(cornerTip);
         host.Children.Add(cornerRow);
 
-        Head(Loc.T("SetGestures"), first: false);
+        rows.AddSection(Loc.T("SetGestures"), first: false);
         var gestures = new StackPanel();
         FillMouseBindings(gestures);
         host.Children.Add(gestures);
 
         Column(2, 1);
-        Head(Loc.T("SetLanguage"));
+        rows.AddSection(Loc.T("SetLanguage"));
         var language = new ComboBox { Margin = new Thickness(0, 0, 0, 4), HorizontalAlignment = HorizontalAlignment.Stretch };
         language.Items.Add(new ComboBoxItem { Content = Loc.T("LangAuto"), Tag = "auto" });
         language.Items.Add(new ComboBoxItem { Content = "Русский", Tag = "ru" });
@@ -354,31 +368,31 @@ public partial class MainWindow : FluentWindow, ITileHost
         language.SelectionChanged += LanguageChanged;
         host.Children.Add(language);
 
-        Head(Loc.T("SetStartup"), first: false);
-        Check("SetAutostart", "SetAutostartTip", () => Settings.Autostart, v => Settings.Autostart = v);
-        Check("SetTray", "SetTrayTip", () => s.ShowTray, v => s.ShowTray = v);
+        rows.AddSection(Loc.T("SetStartup"), first: false);
+        rows.AddToggle("SetAutostart", "SetAutostartTip", () => Settings.Autostart, v => Settings.Autostart = v);
+        rows.AddToggle("SetTray", "SetTrayTip", () => s.Tray, rows.SetTray);
 
         Column(2, 1);
-        Head(Loc.T("SetExclusions"));
-        Check("SetJunk", "SetJunkTip", () => s.SkipJunk, v => s.SkipJunk = v);
+        rows.AddSection(Loc.T("SetExclusions"));
+        rows.AddToggle("SetJunk", "SetJunkTip", rows.GetHideJunk, rows.SetHideJunk);
         if (s.Exclusions.Count == 0)
         {
-            ExclNote(Loc.T("SetExclNone"));
+            rows.AddNote(Loc.T("SetExclNone"));
         }
 
         // A copy is iterated so changes to Exclusions during the loop cannot break the
         // enumeration.
         foreach (Exclusion exclusion in s.Exclusions.ToList())
         {
-            AddRow(exclusion.AppTitle, $"{exclusion.App} · {Loc.T("SetExclRow")}", Loc.T("SetBringBack"),
-                () => RestoreExclusion(exclusion));
+            rows.AddRemovableRow(exclusion.AppTitle, $"{exclusion.App} · {Loc.T("SetExclRow")}", Loc.T("SetBringBack"),
+                () => rows.RemoveExclusion(exclusion));
         }
 
         Column(2, 1);
-        Head(Loc.T("SetAbout"));
-        ExclNote(Loc.F("SetVersion", AppVersion.Details));
+        rows.AddSection(Loc.T("SetAbout"));
+        rows.AddNote(Loc.F("SetVersion", AppVersion.Details));
         var links = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
-        links.Children.Add(LinkButton(Loc.T("SetCheckUpdates"), SymbolRegular.ArrowSync24, CheckForUpdate));
+        links.Children.Add(LinkButton(Loc.T("SetCheckUpdates"), SymbolRegular.ArrowSync24, rows.OpenUpdates));
         links.Children.Add(LinkButton(Loc.T("SetOpenUserData"), SymbolRegular.FolderOpen24,
             () => OpenInExplorer(AppPaths.UserDataDir)));
         links.Children.Add(LinkButton(Loc.T("SetSite"), SymbolRegular.Globe24,
@@ -392,6 +406,26 @@ public partial class MainWindow : FluentWindow, ITileHost
         }
 
         host.Children.Add(links);
+    }
+
+    /// <summary>Открывает папку в Проводнике или адрес в браузере.</summary>
+    private void OpenInExplorer(string target)
+    {
+        SettingsPopup.IsOpen = false;
+        AppLog.Info("Открыть: " + target);
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true });
+    }
+
+    /// <summary>Выбран язык: тексты сразу переводятся, выбор сохраняется.</summary>
+    private void LanguageChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (((ComboBox)sender).SelectedItem is not ComboBoxItem { Tag: string language }) return;
+        Settings.Current.Language = language;
+        Settings.Touch();
+        AppLog.Info("Язык: " + language + ".");
+        Loc.I.Apply(language);
+        // Deferred: the panel's texts are built in code, and the box raising this is one of them.
+        Dispatcher.BeginInvoke(new Action(BuildSettings));
     }
 
     /// <summary>Список предустановленных нажатий мыши с добавлением нового.</summary>

@@ -210,7 +210,7 @@ public partial class MainWindow : FluentWindow, ITileHost
         {
             Win32.SetWindowPos(_hwnd, IntPtr.Zero, target.Left + offset, target.Top, target.Width, target.Height,
                 Win32.SWP_NOZORDER | Win32.SWP_NOACTIVATE);
-            Slide(target.Left + offset, target.Left, target.Top, () => UpdateThumbnails(immediate: true));
+            Slide(target.Left + offset, target.Left, target.Top, () => UpdateThumbnails(true));
         }));
         App.Current.Fab.SetShown(true);
         _watch.Start();
@@ -368,6 +368,8 @@ public partial class MainWindow : FluentWindow, ITileHost
     }
 
     #region Анимация
+
+    private static readonly TimeSpan SlideTime = TimeSpan.FromMilliseconds(180);
 
     private void Slide(int from, int to, int y, Action done)
     {

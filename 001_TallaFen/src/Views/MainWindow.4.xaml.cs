@@ -32,6 +32,12 @@ public partial class MainWindow : FluentWindow, ITileHost
         return brush;
     }
 
+    private static readonly Brush ErrorBrush = Frozen(new SolidColorBrush(Color.FromRgb(0xFF, 0x99, 0xA4)));
+
+    /// <summary>Цвета крупных названий; первый — белый по умолчанию.</summary>
+    private static readonly string[] TitlePalette =
+        ["#FFFFFF", "#FFE066", "#FFB86B", "#FF8A8A", "#F5A3D7", "#B9A8FF", "#7CC4FF", "#7FE0C8", "#A6E37A"];
+
     /// <summary>Сколько места нужно панели со всеми подписями. Если подписи сейчас
     /// спрятаны, на время замера они включаются.</summary>
     private static double FullWidth(Panel panel, Action<bool> labels, bool current)
@@ -234,7 +240,7 @@ public partial class MainWindow : FluentWindow, ITileHost
     }
 
     /// <summary>Обновляет превью всех плиток и сверяет значки.</summary>
-    private void UpdateThumbnails(bool queryTileSize)
+    private void UpdateThumbnails(bool queryTileSize = false)
     {
         foreach (var tile in _tiles.Values)
         {

@@ -277,12 +277,12 @@ public partial class MainWindow
         // The topmost band is dropped first, then the switcher is placed right after the item in
         // z-order. Neither call moves, resizes or activates the switcher.
         Win32.SetWindowPos(_hwnd, Win32.HWND_NOTOPMOST, 0, 0, 0, 0,
-            Win32.NOMOVE | Win32.NOSIZE | Win32.NOACTIVATE);
+            Win32.SWP_NOMOVE | Win32.SWP_NOSIZE | Win32.SWP_NOACTIVATE);
         // A window restored from the tray is not used as an insert-after target, so the switcher
         // is only dropped from topmost.
         if (!fromTray)
             Win32.SetWindowPos(_hwnd, item.Hwnd, 0, 0, 0, 0,
-                Win32.NOMOVE | Win32.NOSIZE | Win32.NOACTIVATE);
+                Win32.SWP_NOMOVE | Win32.SWP_NOSIZE | Win32.SWP_NOACTIVATE);
     }
 
     public void MoveToNextMonitor(WindowItem item)
@@ -496,6 +496,16 @@ public partial class MainWindow
         menu.IsOpen = true;
     }
 
+    /// <summary>Пункт меню по ключу строки.</summary>
+    private static void Add(ContextMenu menu, string key, Action action) => menu.Items.Add(Item(Loc.T(key), action));
+
+    private static MenuItem Item(string text, Action action)
+    {
+        var item = new MenuItem { Header = text };
+        item.Click += (_, _) => action();
+        return item;
+    }
+
     // ---------------- перетаскивание плиток ----------------
 
     public void TileDragStart(WindowTile tile, Point grab)
@@ -533,5 +543,35 @@ public partial class MainWindow
             // At most one reorder happens per mouse move, since the list was just changed.
             break;
         }
+    }
+
+    public void TileDragEnd(WindowTile tile)
+    {
+        Tiles.Settle();
+        Tiles.AnimateMoves = false;
+        // The dropped order takes over the Order values the shown windows already had, so windows
+        // that are filtered out keep their places among them.
+        var items = Tiles.Ordered.OfType<WindowTile>().Select(t => t.Item).ToList();
+        var orders = items.Select(w => w.Order).Order().ToList();
+        for (int i = 0; i < items.Count; i++) items[i].Order = orders[i];
+        _dragOrder = [];
+        Rebuild();
+    }
+
+    /// <summary>Пока плитки едут или тащатся, превью DWM каждый кадр догоняют их.</summary>
+    private void StartFollowing()
+    {
+        if (_following) return;
+        _following = true;
+        CompositionTarget.Rendering += FollowFrame;
+    }
+
+    private void FollowFrame(object? sender, EventArgs e)
+    {
+        UpdateThumbnails();
+        // Stops once the tiles have settled and no drag is on.
+        if (Tiles.IsMoving || _dragOrder.Count > 0) return;
+        _following = false;
+        CompositionTarget.Rendering -= FollowFrame;
     }
 }
