@@ -286,6 +286,72 @@ public sealed partial class TileLayoutPanel : Panel
         move.BeginAnimation(TranslateTransform.YProperty, animY);
     }
 
+    /// <summary>
+    /// The slot of each tile in <see cref="Ordered"/>. A peeked tile takes the whole panel alone;
+    /// with <see cref="StripWidth"/> the tiles stand in one row at full height, otherwise in the
+    /// grid <see cref="Best"/> picks.
+    /// </summary>
+    private List<(UIElement child, Rect slot)> Layout(Size size)
+    {
+        var tiles = _ordered;
+        var slots = new List<(UIElement child, Rect slot)>();
+        StripPacked = false;
+        if (_peek is { } peek && tiles.Contains(peek))
+        {
+            Columns = Rows = 1;
+            UsedWidth = size.Width;
+            slots.Add((peek, new Rect(size)));
+            return slots;
+        }
+        if (tiles.Count == 0)
+        {
+            Columns = Rows = 0;
+            UsedWidth = 0;
+            return slots;
+        }
+
+        if (StripWidth is { } stripWidth)
+        {
+            var widths = tiles.Select(t => Math.Max(0, stripWidth(t, size.Height))).ToList();
+            var gaps = Gap * (tiles.Count - 1);
+            // Before the window reports its room, the panel's own width is all there is.
+            var room = StripRoom > 0 ? StripRoom : size.Width;
+            StripPacked = widths.Sum() + gaps <= room;
+            // Tiles that do not fit at their own widths all narrow by one factor to the panel.
+            var k = StripPacked || widths.Sum() <= 0 ? 1 : Math.Max(0, size.Width - gaps) / widths.Sum();
+            var x = 0d;
+            for (var i = 0; i < tiles.Count; i++)
+            {
+                slots.Add((tiles[i], new Rect(x, 0, widths[i] * k, size.Height)));
+                x += widths[i] * k + Gap;
+            }
+            Columns = tiles.Count;
+            Rows = 1;
+            UsedWidth = x - Gap;
+            return slots;
+        }
+
+        var wide = tiles.Select(IsWide).ToList();
+        // Best gives the row height; the box under the header keeps Aspect, so a cell is as wide
+        // as both the column and the row allow.
+        var (cols, rows, rowHeight, placed) = Best(wide, size);
+        var column = (size.Width - Gap * (cols - 1)) / cols;
+        var box = Math.Max(0, Math.Min(column, (rowHeight - HeaderHeight) * Aspect));
+        var height = box / Aspect + HeaderHeight;
+        // The grid is centred across the panel.
+        var left = Math.Max(0, (size.Width - (box * cols + Gap * (cols - 1))) / 2);
+        for (var i = 0; i < tiles.Count; i++)
+        {
+            var (row, col, span) = placed[i];
+            slots.Add((tiles[i], new Rect(left + col * (box + Gap), row * (height + Gap),
+                box * span + Gap * (span - 1), height)));
+        }
+        Columns = cols;
+        Rows = rows;
+        UsedWidth = left + box * cols + Gap * (cols - 1);
+        return slots;
+    }
+
     // Grids from one column up to as many as there are slots, each packed greedily. The
     // cell is as large as both the column width and the row height allow; every empty slot
     // costs a little, and the best grid wins - on a tie the one with fewer columns.
