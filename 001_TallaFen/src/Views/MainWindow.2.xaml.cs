@@ -331,7 +331,7 @@ public partial class MainWindow : FluentWindow, ITileHost
 
         Column(1, 1);
         rows.AddSection(Loc.T("SetFab"));
-        rows.AddToggle("SetShowFab", "SetShowFabTip", () => s.ShowFab, v => s.ShowFab = v);
+        rows.AddToggle("SetShowFab", "SetShowFabTip", () => s.ShowFab, App.Current.SetFabVisible);
         rows.AddToggle("SetSnap", "SetSnapTip", () => s.Snap, v => s.Snap = v);
         rows.AddToggle("SetTuck", "SetTuckTip", () => s.Tuck, v => s.Tuck = v);
         rows.AddToggle("SetHover", "SetHoverTip", () => s.HoverOpen, v => s.HoverOpen = v);

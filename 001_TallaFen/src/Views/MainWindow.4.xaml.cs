@@ -361,6 +361,7 @@ public partial class MainWindow : FluentWindow, ITileHost
 
     private void OnLanguageChanged()
     {
+        foreach (var tile in _tiles.Values) tile.Repaint();
         FitBars();
         FillMonitors();
         PaintHints();
