@@ -130,12 +130,12 @@ public partial class MainWindow : FluentWindow, ITileHost
         _sizeDemoTimer.Tick += (_, _) => HideHover();
     }
 
-    /// <summary>Всплывающее окно открылось: большое превью уходит, а в ленте окно встаёт вплотную справа от рельсы.</summary>
+    /// <summary>Всплывающее окно открылось: в ленте оно встаёт вплотную справа от рельсы, ширина полосы подгоняется.</summary>
     private void OnDockPopupOpened(object? sender, EventArgs e)
     {
-        HideHover();
         // BuildSettings offsets the settings popup from its toolbar button, which the strip hides.
         if (_railOn && sender is System.Windows.Controls.Primitives.Popup popup) popup.HorizontalOffset = 0;
+        UpdateStripWidth();
     }
 
     /// <summary>Док-меню закрывается щелчком мыши вне его и вне рельсы.</summary>
