@@ -21,6 +21,5 @@ public class LauncherTests
         File.WriteAllText(file, JsonSerializer.Serialize(new AppSettings { Language = "en" }));
         Localization.Init(root);
         Assert.Equal("yes", Localization.Translate("да", "yes"));
-
     }
 }
