@@ -1,3 +1,4 @@
+using System.Text.Json;
 using TallaFen.Core;
 using TallaFen.Models;
 using Xunit;
@@ -28,6 +29,14 @@ public class SettingsTests
         var binding = Assert.Single(s.MouseBindings!);
         Assert.Equal(("X1", true, false), (binding.Button, binding.Ctrl, binding.Double));
         Assert.Equal("game.exe", Assert.Single(s.Exclusions).App);
+
+        // What SaveNow writes (the same serializer options) loads back to the same settings.
+        var options = new JsonSerializerOptions { WriteIndented = true };
+        s.Window = new Placement { Device = @"\\.\DISPLAY1", X = 0.1, Y = 0.2, W = 0.5, H = 0.6 };
+        s.Names.Add(new NameRule { App = "code.exe", Fragment = "TallaFen", Name = "Work", Hwnd = 42, ByProject = true });
+        string saved = JsonSerializer.Serialize(s, options);
+        Load(saved);
+        Assert.Equal(saved, JsonSerializer.Serialize(Settings.Current, options));
     }
 
     [Fact]
