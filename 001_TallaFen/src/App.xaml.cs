@@ -111,6 +111,7 @@ public partial class App : Application
         Fab = new FloatingButton();
         Fab.Show();
         Fab.ApplySettings();
+        Settings.Changed += Fab.ApplySettings;
 
         Tray = new TrayIcon();
         // With the edge button off, the tray icon is forced on so some control always stays

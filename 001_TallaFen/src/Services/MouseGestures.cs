@@ -279,7 +279,7 @@ public sealed class MouseGestures
     private const int VK_SHIFT = 0x10, VK_CONTROL = 0x11, VK_MENU = 0x12;
     private const int SM_CXDOUBLECLK = 36, SM_CYDOUBLECLK = 37;
     private const uint LLMHF_INJECTED = 1;
-    private const int LVM_GETSELECTEDCOUNT = 0x1012;
+    private const int LVM_GETSELECTEDCOUNT = 0x1032;
     private const uint GA_ROOT = 2, SMTO_ABORTIFHUNG = 2;
 
     /// <summary>

@@ -292,8 +292,8 @@ public partial class MainWindow : FluentWindow, ITileHost
         double want = Math.Clamp(ActualWidth - 24, 340, 1040);
         int columnCount = want >= 900 ? 3 : want >= 620 ? 2 : 1;
         ((Border)SettingsPopup.Child).Width = want;
-        // Окно прижимается к правому краю кнопки с шестерёнкой.
-        SettingsPopup.HorizontalOffset = SettingsButton.ActualWidth - want - 2;
+        // Окно прижимается к правому краю кнопки с шестерёнкой; в ленте — вплотную к рельсе.
+        SettingsPopup.HorizontalOffset = _railOn ? 0 : SettingsButton.ActualWidth - want - 2;
 
         var columns = new List<StackPanel>();
         for (int i = 0; i < columnCount; i++)

@@ -128,6 +128,7 @@ public partial class MainWindow : FluentWindow, ITileHost
 
         Tracker.Changed += Rebuild;
         Tracker.Changed += FitWindowsToStrip;
+        Settings.Changed += OnSettingsChanged;
         _stripFit.Fitted += FlashFit;
         Tracker.MoveSizeEnded += hwnd =>
             {

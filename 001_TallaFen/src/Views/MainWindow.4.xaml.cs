@@ -303,6 +303,7 @@ public partial class MainWindow : FluentWindow, ITileHost
         MonitorBox.SelectedIndex = was;
         MonitorBox.Visibility = count > 1 ? Visibility.Visible : Visibility.Collapsed;
         WindowTile.ShowMonitor = count > 1; // метка монитора лишняя, когда он всего один
+        foreach (var tile in _tiles.Values) tile.Repaint();
         _suppressUi = false;
     }
 

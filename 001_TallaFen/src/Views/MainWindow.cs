@@ -123,6 +123,19 @@ public partial class MainWindow
         Settings.Touch();
     }
 
+    /// <summary>Settings.Changed: the title-bar switches and Topmost follow the settings panel.</summary>
+    private void OnSettingsChanged()
+    {
+        var prev = _suppressUi;
+        _suppressUi = true;
+        AutoHideSwitch.IsChecked = Settings.Current.AutoHide;
+        DedupSwitch.IsChecked = Settings.Current.CloseDuplicateFolders;
+        TopmostSwitch.IsChecked = Settings.Current.Topmost;
+        _suppressUi = prev;
+        // Rail mode keeps the window topmost whatever the setting says.
+        Topmost = Settings.Current.Topmost || _railOn;
+    }
+
     private void OnRefresh(object sender, RoutedEventArgs e)
     {
         Tracker.Refresh();
@@ -448,6 +461,8 @@ public partial class MainWindow
         Unpeek();
         item.HiddenByUser = !item.HiddenByUser;
         AppLog.Info((item.HiddenByUser ? "Скрыто из сетки" : "Возвращено в сетку") + $": «{item.Title}».");
+        // HiddenByUser raises no change, so the tile is repainted here.
+        _tiles.GetValueOrDefault(item)?.Repaint();
         Rebuild();
         Toast(Loc.F(item.HiddenByUser ? "ToastHidden" : "ToastShown", item.Caption));
     }
