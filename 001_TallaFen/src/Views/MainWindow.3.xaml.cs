@@ -106,13 +106,10 @@ public partial class MainWindow : FluentWindow, ITileHost
         StateChanged += (_, _) => SyncIcons();
 
         _suppressUi = true;
-        AutoHideSwitch.IsChecked = Settings.Current.AutoHide;
-        DedupSwitch.IsChecked = Settings.Current.CloseDuplicateFolders;
-        TopmostSwitch.IsChecked = Settings.Current.Topmost;
+        OnSettingsChanged();
         // «Вид» до первого показа: иначе впервый показ рисует прежний вид и в нём же стоит окно
         ApplyTitleStyle();
         BuildTitleColors();
-        Topmost = Settings.Current.Topmost;
         Tiles.Aspect = Settings.Current.Aspect;
         Tiles.IsWide = element => element is WindowTile tile && tile.Item.IsWide;
         // Tags must parse as invariant-culture numbers or this throws. A match within 0.01 of the

@@ -302,8 +302,12 @@ public partial class MainWindow : FluentWindow, ITileHost
         }
         MonitorBox.SelectedIndex = was;
         MonitorBox.Visibility = count > 1 ? Visibility.Visible : Visibility.Collapsed;
-        WindowTile.ShowMonitor = count > 1; // метка монитора лишняя, когда он всего один
-        foreach (var tile in _tiles.Values) tile.Repaint();
+        // Tiles are repainted only when a monitor was added or removed, not on every show.
+        if (WindowTile.ShowMonitor != count > 1)
+        {
+            WindowTile.ShowMonitor = count > 1; // метка монитора лишняя, когда он всего один
+            foreach (var tile in _tiles.Values) tile.Repaint();
+        }
         _suppressUi = false;
     }
 
