@@ -157,7 +157,7 @@ public sealed partial class TileLayoutPanel : Panel
     /// <summary>
     /// <c>true</c> while tiles animate, a tile is dragged or a glide is running.
     /// </summary>
-    public bool IsMoving => _moving > 0 || _dragged is not null || _gliding;
+    public bool IsMoving => _moving.Count > 0 || _dragged is not null || _gliding;
 
     /// <summary>
     /// A child's slot from the last arrange.
@@ -181,7 +181,9 @@ public sealed partial class TileLayoutPanel : Panel
         }
         _dragOffset = offset;
         var move = Transform(child);
-        // Clearing the animations lets the local X and Y set below take effect.
+        // Clearing the animations lets the local X and Y set below take effect. Their callback
+        // goes with them: Settle gives the tile a new one.
+        _moving.Remove(move);
         move.BeginAnimation(TranslateTransform.XProperty, null);
         move.BeginAnimation(TranslateTransform.YProperty, null);
         move.X = offset.X;
@@ -267,20 +269,23 @@ public sealed partial class TileLayoutPanel : Panel
         return t;
     }
 
-    private int _moving;
+    // The animation in flight on each transform, with what runs when it ends.
+    private readonly Dictionary<TranslateTransform, (AnimationTimeline anim, Action? done)> _moving = [];
 
     private void Animate(UIElement child, TranslateTransform move, Vector from, Action? done)
     {
         var easing = new CubicEase { EasingMode = EasingMode.EaseOut };
         var animX = new DoubleAnimation(from.X, 0, MoveTime) { EasingFunction = easing };
         var animY = new DoubleAnimation(from.Y, 0, MoveTime) { EasingFunction = easing };
-        _moving++;
+        // A replaced animation never completes, so the new one takes over its callback.
+        if (_moving.Remove(move, out var before))
+            done = before.done + done;
+        _moving[move] = (animX, done);
         animX.Completed += (_, _) =>
         {
-            // Only X reports completion, so each Animate call is counted once. The clamp keeps the
-            // count from going below zero.
-            _moving = Math.Max(0, _moving - 1);
-            done?.Invoke();
+            // Only X reports completion, and only while it is still the transform's animation.
+            if (_moving.GetValueOrDefault(move).anim == animX && _moving.Remove(move))
+                done?.Invoke();
         };
         move.BeginAnimation(TranslateTransform.XProperty, animX);
         move.BeginAnimation(TranslateTransform.YProperty, animY);
@@ -332,11 +337,8 @@ public sealed partial class TileLayoutPanel : Panel
         }
 
         var wide = tiles.Select(IsWide).ToList();
-        // Best gives the row height; the box under the header keeps Aspect, so a cell is as wide
-        // as both the column and the row allow.
-        var (cols, rows, rowHeight, placed) = Best(wide, size);
-        var column = (size.Width - Gap * (cols - 1)) / cols;
-        var box = Math.Max(0, Math.Min(column, (rowHeight - HeaderHeight) * Aspect));
+        // Best gives the cell: the width of the box under the header, which keeps Aspect.
+        var (cols, rows, box, placed) = Best(wide, size);
         var height = box / Aspect + HeaderHeight;
         // The grid is centred across the panel.
         var left = Math.Max(0, (size.Width - (box * cols + Gap * (cols - 1))) / 2);
@@ -375,7 +377,7 @@ public sealed partial class TileLayoutPanel : Panel
             // slot is empty and the score drops by 2.
             var hugging = cell - (rows * cols - used) * 2;
             if (hugging > best.hugging)
-                best = (cols, rows, cellH, placed, hugging);
+                best = (cols, rows, cell, placed, hugging);
         }
         return (best.cols, best.rows, best.cell, best.placed);
     }
