@@ -155,7 +155,11 @@ public static class Monitors
         var x = to.Work.Left + (int)((rect.Left - from.Work.Left) / (double)from.Work.Width * to.Work.Width);
         var y = to.Work.Top + (int)((rect.Top - from.Work.Top) / (double)from.Work.Height * to.Work.Height);
         if (!Win32.SetWindowPos(hWnd, 0, x, y, 0, 0, Win32.SWP_NOSIZE | Win32.SWP_NOZORDER | Win32.SWP_NOACTIVATE))
+        {
+            if (maximized)
+                Win32.ShowWindow(hWnd, Win32.SW_SHOWMAXIMIZED);
             return false;
+        }
 
         Win32.GetWindowRect(hWnd, out rect); // where Windows actually put it
         // The size is capped before clamping so that Right - w never drops below Left. Math.Clamp

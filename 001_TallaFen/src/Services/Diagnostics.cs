@@ -146,7 +146,7 @@ namespace TallaFen.Services
                 int shown = 0;
                 // Stops after five matching records. Each record is disposed, even when it is
                 // skipped.
-                for (var record = reader.ReadEvent(); record is not null && shown < 5; record = reader.ReadEvent())
+                for (EventRecord? record; shown < 5 && (record = reader.ReadEvent()) is not null;)
                 {
                     using (record)
                     {

@@ -224,8 +224,9 @@ public static class Parking
             }
             File.WriteAllText(AppPaths.ParkedFile, JsonSerializer.Serialize(Parked.Values.ToList()));
         }
-        catch
+        catch (Exception ex)
         {
+            AppLog.Warn("parked.json не записать: " + ex.Message);
         }
     }
 

@@ -23,7 +23,11 @@ public sealed class TrayIcon : IDisposable
     public TrayIcon() => Loc.I.LanguageChanged += () =>
     {
         if (_icon != null)
+        {
+            // The old menu is disposed once the new one is in place.
+            using var old = _icon.ContextMenuStrip;
             _icon.ContextMenuStrip = BuildMenu();
+        }
     };
 
     /// <summary>Показывает или убирает значок в зависимости от настройки.</summary>
@@ -56,6 +60,9 @@ public sealed class TrayIcon : IDisposable
         }
     }
 
+    // One font for every menu, so a rebuilt menu leaves none behind.
+    private static readonly Font MenuFont = new("Segoe UI", 9.5f);
+
     private static ContextMenuStrip BuildMenu()
     {
         var menu = new ContextMenuStrip
@@ -63,7 +70,7 @@ public sealed class TrayIcon : IDisposable
             Renderer = new DarkRenderer(),
             ShowImageMargin = false,
             ShowCheckMargin = true,
-            Font = new Font("Segoe UI", 9.5f),
+            Font = MenuFont,
         };
         menu.Items.Add(Item(Loc.T("TrayShow"), () =>
             App.Current.Switcher.ShowSwitcher(App.Current.Fab.Side, ShowReason.Explicit)));
@@ -105,6 +112,7 @@ public sealed class TrayIcon : IDisposable
         if (_icon == null) return;
         // The icon is hidden before Dispose so it leaves the notification area at once.
         _icon.Visible = false;
+        _icon.ContextMenuStrip?.Dispose();
         _icon.Dispose();
         _icon = null;
     }

@@ -220,7 +220,7 @@ public partial class UpdateWindow : FluentWindow
             Bar.Value = 0;
         }
 
-        if (progress.Stage is UpdateStage.Unpacking or UpdateStage.Staging or UpdateStage.Ready)
+        if (progress.Stage is UpdateStage.Unpacking or UpdateStage.Ready)
             Bar.IsIndeterminate = false;
     }
 
