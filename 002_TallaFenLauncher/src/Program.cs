@@ -72,9 +72,9 @@ internal static class Program
         try
         {
             var psi = new ProcessStartInfo(appPath) { WorkingDirectory = dataDir, UseShellExecute = false };
-            foreach (string a in rest)
+            foreach (string arg in rest)
             {
-                psi.ArgumentList.Add(a);
+                psi.ArgumentList.Add(arg);
             }
             // Arguments without --apply-update and its PID are passed on, one ArgumentList entry
             // each, so no quoting is needed.
@@ -102,9 +102,9 @@ internal static class Program
         try
         {
             using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(root, "UserData", "settings.json")));
-            if (doc.RootElement.TryGetProperty("Theme", out JsonElement t) && t.ValueKind == JsonValueKind.String)
+            if (doc.RootElement.TryGetProperty("Theme", out JsonElement element) && element.ValueKind == JsonValueKind.String)
             {
-                theme = t.GetString() ?? theme;
+                theme = element.GetString() ?? theme;
             }
         }
         catch

@@ -26,14 +26,14 @@ namespace TallaFen.Core
                 using var doc = JsonDocument.Parse(File.ReadAllText(AppPaths.ManifestFile));
                 var root = doc.RootElement;
                 // Only a non-blank string replaces the default, and numbers or blanks are ignored.
-                if (root.TryGetProperty("version", out var v) && v.ValueKind == JsonValueKind.String)
+                if (root.TryGetProperty("version", out var version) && version.ValueKind == JsonValueKind.String)
                 {
-                    var s = v.GetString();
+                    var s = version.GetString();
                     if (!string.IsNullOrWhiteSpace(s)) Version = s!.Trim();
                 }
                 // A missing or blank "built" value leaves Details showing just the version.
-                if (root.TryGetProperty("built", out var b) && b.ValueKind == JsonValueKind.String)
-                    BuiltAt = b.GetString()?.Trim() ?? string.Empty;
+                if (root.TryGetProperty("built", out var built) && built.ValueKind == JsonValueKind.String)
+                    BuiltAt = built.GetString()?.Trim() ?? string.Empty;
             }
             catch { /* версия не обязана читаться */ }
         }

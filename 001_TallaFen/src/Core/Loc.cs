@@ -54,7 +54,7 @@ public sealed class Loc : INotifyPropertyChanged
     /// the languages.
     /// </summary>
     public string this[string key] =>
-        Strings.TryGetValue(key, out var t) ? (_lang == "ru" ? t.ru : t.en) : key;
+        Strings.TryGetValue(key, out var pair) ? (_lang == "ru" ? pair.ru : pair.en) : key;
 
     /// <summary>
     /// Same lookup as Loc.I[key], for code outside bindings. Its result is a snapshot and does not

@@ -47,22 +47,22 @@ namespace TallaFen.Models
         /// Старую пару жестов превращает в список привязок — один раз, пока список не создан.
         /// Старые флаги после этого всегда сбрасываются.
         /// </summary>
-        private static void MigrateMouse(AppSettings s)
+        private static void MigrateMouse(AppSettings settings)
         {
-            if (s.MouseBindings == null)
+            if (settings.MouseBindings == null)
             {
-                s.MouseBindings = new();
+                settings.MouseBindings = new();
                 // A missing flag counts as on for middle click and off for side buttons.
-                if (s.MiddleClickGesture ?? true)
-                    s.MouseBindings.Add(new MouseBinding { Button = "Middle" });
-                if (s.SideButtonsGesture ?? false)
+                if (settings.MiddleClickGesture ?? true)
+                    settings.MouseBindings.Add(new MouseBinding { Button = "Middle" });
+                if (settings.SideButtonsGesture ?? false)
                 {
-                    s.MouseBindings.Add(new MouseBinding { Button = "X1" });
-                    s.MouseBindings.Add(new MouseBinding { Button = "X2" });
+                    settings.MouseBindings.Add(new MouseBinding { Button = "X1" });
+                    settings.MouseBindings.Add(new MouseBinding { Button = "X2" });
                 }
             }
-            s.MiddleClickGesture = null;
-            s.SideButtonsGesture = null;
+            settings.MiddleClickGesture = null;
+            settings.SideButtonsGesture = null;
         }
 
         /// <summary>Изменение настроек: сразу сообщить окнам, записать на диск — с отсрочкой.</summary>

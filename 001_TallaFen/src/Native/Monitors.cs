@@ -64,11 +64,11 @@ public static class Monitors
             var (handle, info) = sorted[i];
             // The DPI is scaled against the 96 baseline, so 144 gives 1.5. When the query fails,
             // the scale is 1.0.
-            var dpi = Win32.GetDpiForMonitor(handle, 0, out var x, out _) == Win32.S_OK
+            var scale = Win32.GetDpiForMonitor(handle, 0, out var x, out _) == Win32.S_OK
                         ? x / 96.0 : 1.0;
             all.Add(new MonitorInfo(
                 i + 1, info.szDevice, info.rcMonitor, info.rcWork,
-                (info.dwFlags & Win32.MONITORINFOF_PRIMARY) != 0, dpi, IdOf(info.szDevice)));
+                (info.dwFlags & Win32.MONITORINFOF_PRIMARY) != 0, scale, IdOf(info.szDevice)));
         }
         return all;
     }

@@ -238,11 +238,11 @@ namespace TallaFen.Services
         {
             try
             {
-                var p = Process.GetCurrentProcess();
+                var process = Process.GetCurrentProcess();
                 // Flag 0 counts GDI objects, flag 1 USER objects.
-                var gdi = GetGuiResources(p.Handle, 0);     // лимит GDI-объектов на процесс — 10000
-                var user = GetGuiResources(p.Handle, 1);
-                AppLog.Info($"Состояние: память {p.WorkingSet64 / 1048576} МБ (управляемая {GC.GetTotalMemory(false) / 1048576} МБ), GDI {gdi}, USER {user}, дескрипторов {p.HandleCount}, потоков {p.Threads.Count}. {_state?.Invoke()}");
+                var gdi = GetGuiResources(process.Handle, 0);     // лимит GDI-объектов на процесс — 10000
+                var user = GetGuiResources(process.Handle, 1);
+                AppLog.Info($"Состояние: память {process.WorkingSet64 / 1048576} МБ (управляемая {GC.GetTotalMemory(false) / 1048576} МБ), GDI {gdi}, USER {user}, дескрипторов {process.HandleCount}, потоков {process.Threads.Count}. {_state?.Invoke()}");
             }
             catch (Exception ex) { AppLog.Warn("Состояние не снять: " + ex.Message); }
         }

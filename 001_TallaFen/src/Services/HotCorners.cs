@@ -59,7 +59,7 @@ public sealed class HotCorners
         // Fires once per stay; the cursor must leave the corner before it can fire again.
         if (corner == null || _fired || DateTime.UtcNow - _enteredAt < Dwell) return;
         // Пока левая кнопка зажата (например, тащим окно) — не дергаем, угол легко задеть.
-        if (Win32.IsKeyDown(0x01)) return;
+        if (Win32.IsKeyDown(Win32.VK_LBUTTON)) return;
 
         bool enabled = corner switch
         {
@@ -78,19 +78,19 @@ public sealed class HotCorners
     /// <summary>Угол монитора, у которого стоит курсор, если за этим углом нет соседнего экрана.</summary>
     private string? CornerAt(int x, int y)
     {
-        foreach (var m in _monitors)
+        foreach (var monitor in _monitors)
         {
-            var b = m.Bounds;
-            if (!b.Contains(x, y)) continue;
+            var bounds = monitor.Bounds;
+            if (!bounds.Contains(x, y)) continue;
             // Right and Bottom are exclusive: on a 1920-wide monitor at 0 the hot zones are x 0..3
             // and 1916..1919.
-            bool l = x <= b.Left + Hot, r = x >= b.Right - 1 - Hot;
-            bool t = y <= b.Top + Hot, bot = y >= b.Bottom - 1 - Hot;
+            bool left = x <= bounds.Left + Hot, right = x >= bounds.Right - 1 - Hot;
+            bool top = y <= bounds.Top + Hot, bottom = y >= bounds.Bottom - 1 - Hot;
             // Угол настоящий, только если по обе его стороны снаружи нет другого монитора.
-            if (t && l && !Monitors.HasMonitorAt(x - 2, y) && !Monitors.HasMonitorAt(x, y - 2)) return "tl";
-            if (t && r && !Monitors.HasMonitorAt(x + 2, y) && !Monitors.HasMonitorAt(x, y - 2)) return "tr";
-            if (bot && l && !Monitors.HasMonitorAt(x - 2, y) && !Monitors.HasMonitorAt(x, y + 2)) return "bl";
-            if (bot && r && !Monitors.HasMonitorAt(x + 2, y) && !Monitors.HasMonitorAt(x, y + 2)) return "br";
+            if (top && left && !Monitors.HasMonitorAt(x - 2, y) && !Monitors.HasMonitorAt(x, y - 2)) return "tl";
+            if (top && right && !Monitors.HasMonitorAt(x + 2, y) && !Monitors.HasMonitorAt(x, y - 2)) return "tr";
+            if (bottom && left && !Monitors.HasMonitorAt(x - 2, y) && !Monitors.HasMonitorAt(x, y + 2)) return "bl";
+            if (bottom && right && !Monitors.HasMonitorAt(x + 2, y) && !Monitors.HasMonitorAt(x, y + 2)) return "br";
         }
         return null;
     }

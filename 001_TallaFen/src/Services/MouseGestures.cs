@@ -196,11 +196,11 @@ public sealed class MouseGestures
                     SMTO_ABORTIFHUNG, 200, out var n) == nint.Zero
                 || n != nint.Zero)) return; // выделено что-то или окно не ответило
             // Хвост двух щелчков не дотягивает до порога: два подряд — двойной, свежая пара — снова первый.
-            bool second = _desktopLast is { } prev && time - prev.Item1 <= GetDoubleClickTime();
+            bool second = _desktopLast is { } prev && time - prev.time <= GetDoubleClickTime();
             bool hit = second == (Settings.Current.DesktopClick == "Double");
             // In double mode a hit clears the history, so a third click starts a new pair; in
             // single mode a quick second click does not fire and becomes the new first.
-            _desktopLast = second && hit ? null : ((uint, Win32.POINT)?)(time, pt);
+            _desktopLast = second && hit ? null : (time, pt);
             if (hit)
             {
                 AppLog.Info("Клик по пустому месту рабочего стола.");

@@ -47,17 +47,17 @@ public static class Parking
             {
                 Hush(hwnd);
                 Win32.ShowWindow(hwnd, 4);
-                // 0x0013 is SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE, so only the z-order changes.
-                Win32.SetWindowPos(hwnd, Win32.HWND_BOTTOM, 0, 0, 0, 0, 0x0013);
+                // Only the z-order changes.
+                Win32.SetWindowPos(hwnd, Win32.HWND_BOTTOM, 0, 0, 0, 0, Win32.SWP_NOSIZE | Win32.SWP_NOMOVE | Win32.SWP_NOACTIVATE);
             }
             return true;
         }
 
         if (!Win32.IsWindow(hwnd) || !Win32.IsIconic(hwnd)) return false;
 
-        var ex = Win32.GetExStyle(hwnd);
+        var exStyle = Win32.GetExStyle(hwnd);
         // Уже прозрачные (layered) и поверх всех (WS_EX_TOPMOST) окна не трогаем.
-        if ((ex & Win32.WS_EX_LAYERED) != 0 || (ex & 0x8L) != 0) return false;
+        if ((exStyle & Win32.WS_EX_LAYERED) != 0 || (exStyle & 0x8L) != 0) return false;
 
         var placement = new Win32.WINDOWPLACEMENT { length = Marshal.SizeOf<Win32.WINDOWPLACEMENT>() };
         Win32.GetWindowPlacement(hwnd, ref placement);
@@ -68,8 +68,8 @@ public static class Parking
         // error is cleared first so that a zero result only counts as failure when an error was
         // actually set.
         Marshal.SetLastPInvokeError(0);
-        // 0x20 is WS_EX_TRANSPARENT, which lets clicks pass through the window.
-        if (Win32.SetWindowLongPtr(hwnd, Win32.GWL_EXSTYLE, new IntPtr(ex | Win32.WS_EX_LAYERED | 0x20L)) == IntPtr.Zero
+        // WS_EX_TRANSPARENT lets clicks pass through the window.
+        if (Win32.SetWindowLongPtr(hwnd, Win32.GWL_EXSTYLE, new IntPtr(exStyle | Win32.WS_EX_LAYERED | Win32.WS_EX_TRANSPARENT)) == IntPtr.Zero
             && Marshal.GetLastPInvokeError() != 0)
             return false;
         // Re-read the style to confirm that the layered bit was applied before any further
@@ -79,11 +79,11 @@ public static class Parking
         Win32.SetLayeredWindowAttributes(hwnd, 0, 1, Win32.LWA_ALPHA);
         Hush(hwnd);
         Win32.ShowWindow(hwnd, 4);
-        Win32.SetWindowPos(hwnd, Win32.HWND_BOTTOM, 0, 0, 0, 0, 0x0013);
+        Win32.SetWindowPos(hwnd, Win32.HWND_BOTTOM, 0, 0, 0, 0, Win32.SWP_NOSIZE | Win32.SWP_NOMOVE | Win32.SWP_NOACTIVATE);
 
         // Store the style from before parking, without the added bits, so that Restore can write
         // it back unchanged.
-        Parked[hwnd] = new ParkedWindow(hwnd.ToInt64(), ex, wasMaximized);
+        Parked[hwnd] = new ParkedWindow(hwnd.ToInt64(), exStyle, wasMaximized);
         SaveList();
         return true;
     }
@@ -102,7 +102,7 @@ public static class Parking
     {
         Enforce();
         foreach (var hwnd in Parked.Keys.ToList())
-            if (Win32.IsWindow(hwnd)) { Hush(hwnd); Win32.SetWindowPos(hwnd, Win32.HWND_TOP, 0, 0, 0, 0, 0x0013); }
+            if (Win32.IsWindow(hwnd)) { Hush(hwnd); Win32.SetWindowPos(hwnd, Win32.HWND_TOP, 0, 0, 0, 0, Win32.SWP_NOSIZE | Win32.SWP_NOMOVE | Win32.SWP_NOACTIVATE); }
     }
 
     /// <summary>
@@ -113,13 +113,13 @@ public static class Parking
         foreach (var hwnd in Parked.Keys.ToList())
             if (Win32.IsWindow(hwnd) && !Win32.IsIconic(hwnd) && hwnd != _revealed)
             {
-                var ex = Win32.GetExStyle(hwnd);
+                var exStyle = Win32.GetExStyle(hwnd);
                 // Hide the window again if either style bit is gone, or if the alpha is not 1.
-                if ((ex & Win32.WS_EX_LAYERED) == 0 || (ex & 0x20L) == 0
-                    || !Win32.GetLayeredWindowAttributes(hwnd, out _, out var cur, out var flg) || (flg & Win32.LWA_ALPHA) == 0 || cur != 1)
+                if ((exStyle & Win32.WS_EX_LAYERED) == 0 || (exStyle & Win32.WS_EX_TRANSPARENT) == 0
+                    || !Win32.GetLayeredWindowAttributes(hwnd, out _, out var alpha, out var flags) || (flags & Win32.LWA_ALPHA) == 0 || alpha != 1)
                 {
                     AppLog.Info($"Припаркованное окно стало видимым — снова прячем: {hwnd.ToInt64():X}.");
-                    Win32.SetWindowLongPtr(hwnd, Win32.GWL_EXSTYLE, new IntPtr(ex | Win32.WS_EX_LAYERED | 0x20L));
+                    Win32.SetWindowLongPtr(hwnd, Win32.GWL_EXSTYLE, new IntPtr(exStyle | Win32.WS_EX_LAYERED | Win32.WS_EX_TRANSPARENT));
                     Win32.SetLayeredWindowAttributes(hwnd, 0, 1, Win32.LWA_ALPHA);
                 }
             }
@@ -164,9 +164,8 @@ public static class Parking
             foreach (var parked in list)
             {
                 var hwnd = new IntPtr(parked.Hwnd);
-                // 0x80020 is WS_EX_LAYERED | WS_EX_TRANSPARENT. Windows whose handles no longer
-                // carry both bits are left untouched.
-                if (Win32.IsWindow(hwnd) && (Win32.GetExStyle(hwnd) & 0x80020L) == 0x80020L)
+                // Windows whose handles no longer carry both bits are left untouched.
+                if (Win32.IsWindow(hwnd) && (Win32.GetExStyle(hwnd) & (Win32.WS_EX_LAYERED | Win32.WS_EX_TRANSPARENT)) == (Win32.WS_EX_LAYERED | Win32.WS_EX_TRANSPARENT))
                 {
                     Restore(hwnd, parked, minimize: true);
                     restored++;
@@ -198,12 +197,11 @@ public static class Parking
             // the window maximized.
             placement.showCmd = 7;
             if (parked.WasMaximized) placement.flags |= WPF_RESTORETOMAXIMIZED;
-            SetWindowPlacementSafe(hwnd, ref placement);
+            SetWindowPlacement(hwnd, ref placement);
             return;
         }
-        // When not minimizing, only a maximized window needs another ShowWindow call (3,
-        // SW_SHOWMAXIMIZED).
-        if (parked.WasMaximized) Win32.ShowWindow(hwnd, 3);
+        // When not minimizing, only a maximized window needs another ShowWindow call.
+        if (parked.WasMaximized) Win32.ShowWindow(hwnd, Win32.SW_SHOWMAXIMIZED);
     }
 
     /// <summary>
@@ -238,5 +236,5 @@ public static class Parking
     private const int WPF_RESTORETOMAXIMIZED = 2;
 
     [DllImport("user32.dll", EntryPoint = "SetWindowPlacement")]
-    private static extern bool SetWindowPlacementSafe(IntPtr hWnd, ref Win32.WINDOWPLACEMENT placement);
+    private static extern bool SetWindowPlacement(IntPtr hWnd, ref Win32.WINDOWPLACEMENT placement);
 }

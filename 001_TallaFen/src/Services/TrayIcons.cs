@@ -24,7 +24,7 @@ public static class TrayIcons
     /// <summary>Как часто перепрашиваем дерево автоматизации.</summary>
     private static readonly TimeSpan Every = TimeSpan.FromSeconds(4);
     private static string[] _names = [];
-    private static DateTime _at = DateTime.MinValue;
+    private static DateTime _refreshedAt = DateTime.MinValue;
     private static int _busy;
 
     /// <summary>Элементы видимых значков по имени — чтобы нажать нужный.</summary>
@@ -125,7 +125,7 @@ public static class TrayIcons
     {
         // Skips the refresh if the last one finished less than 4 s ago. Exchange lets only the
         // caller that saw 0 start a new read.
-        if (DateTime.UtcNow - _at < Every || Interlocked.Exchange(ref _busy, 1) == 1) return;
+        if (DateTime.UtcNow - _refreshedAt < Every || Interlocked.Exchange(ref _busy, 1) == 1) return;
         Task.Run(() =>
         {
             try
@@ -148,7 +148,7 @@ public static class TrayIcons
             {
                 // The time is set even after a failure, so a failed read waits the full interval
                 // before the next try.
-                _at = DateTime.UtcNow;
+                _refreshedAt = DateTime.UtcNow;
                 Interlocked.Exchange(ref _busy, 0);
             }
         });
@@ -297,17 +297,17 @@ public static class TrayIcons
 
     private static bool IsRunning(string path)
     {
-        // For "{X}\App\a.exe", full is "\App\a.exe". The tail keeps its leading backslash, so
+        // For "{X}\App\a.exe", tail is "\App\a.exe". The tail keeps its leading backslash, so
         // EndsWith cannot match inside a longer folder name.
-        var full = path.StartsWith('{') && path.IndexOf("}\\", StringComparison.Ordinal) is var i and > 0 ? path[(i + 1)..] : null;
+        var tail = path.StartsWith('{') && path.IndexOf("}\\", StringComparison.Ordinal) is var i and > 0 ? path[(i + 1)..] : null;
         foreach (var process in System.Diagnostics.Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path)))
         {
             using (process)
             {
                 // путь вида {GUID}\... — известная папка, сверяем только хвост; путь процесса не прочитался — считаем запущенным
-                var fullProcess = Win32.GetProcessPath((uint)process.Id);
-                if (fullProcess == null || (full == null ? string.Equals(fullProcess, path, StringComparison.OrdinalIgnoreCase)
-                    : fullProcess.EndsWith(full, StringComparison.OrdinalIgnoreCase)))
+                var processPath = Win32.GetProcessPath((uint)process.Id);
+                if (processPath == null || (tail == null ? string.Equals(processPath, path, StringComparison.OrdinalIgnoreCase)
+                    : processPath.EndsWith(tail, StringComparison.OrdinalIgnoreCase)))
                     return true;
             }
         }
@@ -321,7 +321,7 @@ public static class TrayIcons
     /// </summary>
     private static bool InvokeHidden(string name, string id, IntPtr window)
     {
-        using var key = Registry.CurrentUser.OpenSubKey(Path.Combine("Control Panel\\NotifyIconSettings", id), writable: true);
+        using var key = Registry.CurrentUser.OpenSubKey(Path.Combine(IconSettings, id), writable: true);
         if (key == null)
             return false;
 

@@ -56,14 +56,9 @@ public sealed class WindowTracker
     private const uint GW_HWNDPREV = 3;
     private const uint GW_OWNER = 4;
     private const long WS_MINIMIZEBOX = 0x00020000L;
-    private const long WS_EX_TOOLWINDOW = 0x00000080L;
     private const long WS_EX_APPWINDOW = 0x00040000L;
-    private const long WS_EX_NOACTIVATE = 0x08000000L;
 
     private const int SW_MINIMIZE = 6;
-    private const int SW_RESTORE = 9;
-    private const uint SWP_NOSIZE_NOMOVE_SHOWWINDOW = 0x0001 | 0x0002 | 0x0040;
-    private const int WM_CLOSE = 0x0010;
     private const int WM_GETICON = 0x007F;
     private const int ICON_SMALL = 0;
     private const int ICON_BIG = 1;
@@ -154,15 +149,15 @@ public sealed class WindowTracker
                     // Each minimize gets its own timer, so windows minimized close together do not
                     // cancel each other. After 350 ms the window is parked only if it is still
                     // minimized and tracked.
-                    var t = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
-                    t.Tick += (_, _) =>
+                    var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
+                    timer.Tick += (_, _) =>
                     {
-                        t.Stop();
+                        timer.Stop();
                         if (Win32.IsIconic(hwnd) && _map.ContainsKey(hwnd))
                             Parking.TryPark(hwnd);
                         RefreshSoon();
                     };
-                    t.Start();
+                    timer.Start();
                 }
                 RefreshSoon();
                 break;
@@ -357,8 +352,8 @@ public sealed class WindowTracker
             var style = Win32.GetStyle(hwnd);
             var exStyle = Win32.GetExStyle(hwnd);
             if ((style & WS_MINIMIZEBOX) == 0
-                || (exStyle & WS_EX_TOOLWINDOW) != 0 && (exStyle & WS_EX_APPWINDOW) == 0
-                || (exStyle & WS_EX_NOACTIVATE) != 0)
+                || (exStyle & Win32.WS_EX_TOOLWINDOW) != 0 && (exStyle & WS_EX_APPWINDOW) == 0
+                || (exStyle & Win32.WS_EX_NOACTIVATE) != 0)
                 return true;
 
             var cls = Win32.GetClassName(hwnd);
@@ -432,11 +427,11 @@ public sealed class WindowTracker
 
         var exStyle = Win32.GetExStyle(hwnd);
         var appWindow = (exStyle & WS_EX_APPWINDOW) != 0;
-        if ((exStyle & WS_EX_TOOLWINDOW) != 0 && !appWindow)
+        if ((exStyle & Win32.WS_EX_TOOLWINDOW) != 0 && !appWindow)
             return false;
         if (Win32.GetWindow(hwnd, GW_OWNER) != nint.Zero && !appWindow)
             return false;
-        if ((exStyle & WS_EX_NOACTIVATE) != 0 && !appWindow)
+        if ((exStyle & Win32.WS_EX_NOACTIVATE) != 0 && !appWindow)
             return false;
         if (JunkClasses.Contains(Win32.GetClassName(hwnd)))
             return false;
@@ -766,7 +761,7 @@ public sealed class WindowTracker
         }
 
         if (Win32.IsIconic(hwnd))
-            Win32.ShowWindow(hwnd, SW_RESTORE);
+            Win32.ShowWindow(hwnd, Win32.SW_RESTORE);
 
         var foregroundThread = Win32.GetWindowThreadProcessId(Win32.GetForegroundWindow(), out _);
         var ownThread = Win32.GetCurrentThreadId();
@@ -775,7 +770,7 @@ public sealed class WindowTracker
         var attached = foregroundThread != ownThread && Win32.AttachThreadInput(ownThread, foregroundThread, true);
         try
         {
-            Win32.SetWindowPos(hwnd, Win32.HWND_TOP, 0, 0, 0, 0, SWP_NOSIZE_NOMOVE_SHOWWINDOW);
+            Win32.SetWindowPos(hwnd, Win32.HWND_TOP, 0, 0, 0, 0, Win32.SWP_NOSIZE | Win32.SWP_NOMOVE | Win32.SWP_SHOWWINDOW);
             Win32.BringWindowToTop(hwnd);
             if (!Win32.SetForegroundWindow(hwnd) || Win32.GetForegroundWindow() != hwnd)
             {
@@ -858,7 +853,7 @@ public sealed class WindowTracker
         if (Parking.IsParked(hwnd))
             Parking.Unpark(hwnd, false);
         if (Win32.IsIconic(hwnd) && !Win32.IsHiddenByApp(hwnd))
-            Win32.ShowWindow(hwnd, SW_RESTORE);
+            Win32.ShowWindow(hwnd, Win32.SW_RESTORE);
 
         var current = Monitors.NumberOf(hwnd, monitors);
         // NumberOf is read as a 1-based position in the list, so index current is the next monitor
@@ -879,7 +874,7 @@ public sealed class WindowTracker
             Parking.Unpark(item.Hwnd, true);
 
         // PostMessage only queues the request; the window may still refuse or ask the user.
-        var posted = Win32.PostMessage(item.Hwnd, WM_CLOSE, nint.Zero, nint.Zero);
+        var posted = Win32.PostMessage(item.Hwnd, Win32.WM_CLOSE, nint.Zero, nint.Zero);
         if (!posted)
             AppLog.Info($"Окно «{item.Title}» ({item.App}) не приняло просьбу закрыться, код {Marshal.GetLastWin32Error()} (5 — запущено от администратора).");
         RefreshSoon();

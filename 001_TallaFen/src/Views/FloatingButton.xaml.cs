@@ -92,13 +92,13 @@ public partial class FloatingButton : Window
     {
         get
         {
-            var f = Settings.Current.Fab;
+            var fab = Settings.Current.Fab;
             // With free placement the side is the nearer half: X 0.3 gives 'L', X 0.5 gives 'R'.
-            return f.Side switch
+            return fab.Side switch
             {
                 "L" => 'L',
                 "R" => 'R',
-                _ => f.X < 0.5 ? 'L' : 'R',
+                _ => fab.X < 0.5 ? 'L' : 'R',
             };
         }
     }
@@ -129,8 +129,8 @@ public partial class FloatingButton : Window
     /// <summary>Текущий монитор по id/имени, при сбоях откатывается на ближайший.</summary>
     private Native.MonitorInfo CurrentMonitor()
     {
-        var f = Settings.Current.Fab;
-        return Monitors.Find(f.Monitor, f.Device);
+        var fab = Settings.Current.Fab;
+        return Monitors.Find(fab.Monitor, fab.Device);
     }
 
     private void Place(bool tucked)
@@ -138,10 +138,10 @@ public partial class FloatingButton : Window
         if (_hwnd == IntPtr.Zero) return;
         _anim.Stop();
 
-        var m = CurrentMonitor();
+        var monitor = CurrentMonitor();
         // Physical pixels: at scale 1.5 the button is 108 px square.
-        int size = (int)Math.Round(72 * m.Scale);
-        var (x, y) = HomePosition(m, size);
+        int size = (int)Math.Round(72 * monitor.Scale);
+        var (x, y) = HomePosition(monitor, size);
 
         Widen();
         Win32.SetWindowPos(_hwnd, Win32.HWND_TOPMOST, x, y, size, size, Win32.SWP_NOACTIVATE);
@@ -153,16 +153,16 @@ public partial class FloatingButton : Window
     /// <summary>Куда встать: ровно на край, либо на выбранное место возле него.</summary>
     private static (int X, int Y) HomePosition(Native.MonitorInfo monitor, int size)
     {
-        var f = Settings.Current.Fab;
+        var fab = Settings.Current.Fab;
         var work = monitor.Work;
         // Y is a fraction of the free height. Example: work height 1040, size 108, Y 0.5 gives Top
         // + 466. Math.Max keeps a too-small monitor from going negative.
-        int y = work.Top + (int)(Math.Clamp(f.Y, 0, 1) * Math.Max(0, work.Height - size));
-        int x = f.Side switch
+        int y = work.Top + (int)(Math.Clamp(fab.Y, 0, 1) * Math.Max(0, work.Height - size));
+        int x = fab.Side switch
         {
             "L" => work.Left,
             "R" => work.Right - size,
-            _ => work.Left + (int)(Math.Clamp(f.X, 0, 1) * Math.Max(0, work.Width - size)),
+            _ => work.Left + (int)(Math.Clamp(fab.X, 0, 1) * Math.Max(0, work.Width - size)),
         };
         return (x, y);
     }
@@ -180,23 +180,23 @@ public partial class FloatingButton : Window
 
     private void Tuck()
     {
-        var f = Settings.Current.Fab;
+        var fab = Settings.Current.Fab;
         // Never tucks while the button is pressed or being dragged.
-        if (_tucked || _pressed || !Settings.Current.Tuck || f.Side is not ("L" or "R"))
+        if (_tucked || _pressed || !Settings.Current.Tuck || fab.Side is not ("L" or "R"))
         {
             return;
         }
 
         Win32.GetWindowRect(_hwnd, out var r);
-        var m = CurrentMonitor();
+        var monitor = CurrentMonitor();
         int cy = r.Top + r.Height / 2;
         int shown = r.Width / 2;
 
         // За краем соседний монитор: вместо выезда на него сужаем окно
         // до половины, прижатой к краю.
-        bool hasMonitor = f.Side == "L"
-            ? Monitors.HasMonitorAt(m.Bounds.Left - 2, cy)
-            : Monitors.HasMonitorAt(m.Bounds.Right + 1, cy);
+        bool hasMonitor = fab.Side == "L"
+            ? Monitors.HasMonitorAt(monitor.Bounds.Left - 2, cy)
+            : Monitors.HasMonitorAt(monitor.Bounds.Right + 1, cy);
 
         if (hasMonitor)
         {
@@ -206,15 +206,15 @@ public partial class FloatingButton : Window
             // Root keeps the full width, aligned away from the edge, so the clipped window shows
             // the inner half. A 72 px button becomes 36 px wide.
             Root.Width = Width;
-            Root.HorizontalAlignment = f.Side == "R" ? HorizontalAlignment.Left : HorizontalAlignment.Right;
-            int x = f.Side == "R" ? m.Work.Right - shown : m.Work.Left;
+            Root.HorizontalAlignment = fab.Side == "R" ? HorizontalAlignment.Left : HorizontalAlignment.Right;
+            int x = fab.Side == "R" ? monitor.Work.Right - shown : monitor.Work.Left;
             Win32.SetWindowPos(_hwnd, Win32.HWND_TOPMOST, x, r.Top, shown, r.Height, Win32.SWP_NOACTIVATE);
             return;
         }
 
         _tucked = true;
         // Half stays on screen. On the left that is Work.Left - 36 for a 72 px button.
-        int to = f.Side == "L" ? m.Work.Left - shown : m.Work.Right - r.Width + shown;
+        int to = fab.Side == "L" ? monitor.Work.Left - shown : monitor.Work.Right - r.Width + shown;
         SlideTo(r.Left, to, r.Top);
     }
 
@@ -391,34 +391,34 @@ public partial class FloatingButton : Window
         Win32.GetWindowRect(_hwnd, out var r);
         int cx = r.Left + r.Width / 2, cy = r.Top + r.Height / 2;
         // The target monitor is the one under the button's centre.
-        var m = Monitors.FromPoint(cx, cy);
-        var work = m.Work;
+        var monitor = Monitors.FromPoint(cx, cy);
+        var work = monitor.Work;
         // Example: at scale 1.25 the snap zone is 112 px.
-        int magnet = (int)(SnapDistance * m.Scale);
+        int magnet = (int)(SnapDistance * monitor.Scale);
 
-        var f = Settings.Current.Fab;
-        f.Monitor = m.Id;
-        f.Device = m.Device;
+        var fab = Settings.Current.Fab;
+        fab.Monitor = monitor.Id;
+        fab.Device = monitor.Device;
         // Saved as a fraction so it survives resolution changes. Math.Max(1, …) avoids dividing by
         // zero when the button fills the height.
-        f.Y = Math.Clamp((double)(r.Top - work.Top) / Math.Max(1, work.Height - r.Height), 0, 1);
+        fab.Y = Math.Clamp((double)(r.Top - work.Top) / Math.Max(1, work.Height - r.Height), 0, 1);
 
         // The left edge wins when both edges are within reach.
         if (Settings.Current.Snap && r.Left - work.Left < magnet)
         {
-            f.Side = "L";
-            f.X = 0;
+            fab.Side = "L";
+            fab.X = 0;
         }
         else if (Settings.Current.Snap && work.Right - r.Right < magnet)
         {
-            f.Side = "R";
-            f.X = 1;
+            fab.Side = "R";
+            fab.X = 1;
         }
         else
         {
             // An empty side means free placement along the edge, with X kept as a fraction.
-            f.Side = "";
-            f.X = Math.Clamp((double)(r.Left - work.Left) / Math.Max(1, work.Width - r.Width), 0, 1);
+            fab.Side = "";
+            fab.X = Math.Clamp((double)(r.Left - work.Left) / Math.Max(1, work.Width - r.Width), 0, 1);
         }
         Settings.Touch();
         // The final position is recomputed from the saved values, so the drop lands exactly where

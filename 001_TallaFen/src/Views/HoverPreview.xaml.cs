@@ -44,8 +44,8 @@ public sealed class HoverPreview : Window
         // WS_EX_TOOLWINDOW keeps the preview out of Alt+Tab.
         Win32.SetWindowLongPtr(_hwnd, Win32.GWL_EXSTYLE,
             new nint(Win32.GetExStyle(_hwnd) | Win32.WS_EX_NOACTIVATE | Win32.WS_EX_TOOLWINDOW));
-        var noRedirect = 1;   // без анимации появления и скрытия
-        DwmSetWindowAttribute(_hwnd, DWMWA_TRANSITIONS_FORCEDISABLED, ref noRedirect, 4);
+        var disabled = 1;   // без анимации появления и скрытия
+        DwmSetWindowAttribute(_hwnd, DWMWA_TRANSITIONS_FORCEDISABLED, ref disabled, 4);
         Win32.ExcludeFromPeek(_hwnd, true);
 
         // Item is null until the first ShowFor, and a click before then does nothing.
@@ -74,14 +74,14 @@ public sealed class HoverPreview : Window
         // no longer listed.
         var work = Monitors.All().FirstOrDefault(m => m.Device == monitor.Device)?.Work ?? monitor.Work;
         // The strip is cut out of the work area so the preview never covers it.
-        if (strip is { } g)
-            if (top) work.Top = Math.Max(work.Top, g.Bottom);
-            else work.Bottom = Math.Min(work.Bottom, g.Top);
+        if (strip is { } stripRect)
+            if (top) work.Top = Math.Max(work.Top, stripRect.Bottom);
+            else work.Bottom = Math.Min(work.Bottom, stripRect.Top);
 
         // Без снимка, если окно не в трее и не скрыто программой, — живая миниатюра DWM.
-        bool captured = snapshot is null && !item.InTray && !Win32.IsHiddenByApp(item.Hwnd);
+        bool live = snapshot is null && !item.InTray && !Win32.IsHiddenByApp(item.Hwnd);
         Win32.SIZE sourceSize = default;
-        if (captured && Win32.DwmRegisterThumbnail(_hwnd, item.Hwnd, out _thumb) == 0)
+        if (live && Win32.DwmRegisterThumbnail(_hwnd, item.Hwnd, out _thumb) == 0)
             Win32.DwmQueryThumbnailSourceSize(_thumb, out sourceSize);
 
         var (w, h) = sourceSize.cx > 0 && sourceSize.cy > 0
@@ -110,14 +110,14 @@ public sealed class HoverPreview : Window
         // the work area. Tiles 100–300 with width 150 give a left of 125.
         var left = Math.Clamp(leftEdge ?? (tileLeft + tileRight - width) / 2,
             work.Left + gap, Math.Max(work.Left + gap, work.Right - gap - width));
-        var top2 = top ? work.Top + gap : work.Bottom - gap - height;
+        var windowTop = top ? work.Top + gap : work.Bottom - gap - height;
 
         if (!IsVisible)   // сразу на своё место — иначе успевает мигнуть в левом верхнем углу
         {
-            Win32.SetWindowPos(_hwnd, Win32.HWND_TOPMOST, left, top2, width, height, Win32.SWP_NOACTIVATE);
+            Win32.SetWindowPos(_hwnd, Win32.HWND_TOPMOST, left, windowTop, width, height, Win32.SWP_NOACTIVATE);
             Show();
         }
-        Win32.SetWindowPos(_hwnd, Win32.HWND_TOPMOST, left, top2, width, height, Win32.SWP_NOACTIVATE);
+        Win32.SetWindowPos(_hwnd, Win32.HWND_TOPMOST, left, windowTop, width, height, Win32.SWP_NOACTIVATE);
 
         // This is skipped when registration failed, and the bitmap is shown instead.
         if (_thumb != nint.Zero)

@@ -11,10 +11,10 @@ namespace TallaFen.Views;
 public partial class MainWindow
 {
     /// <summary>Строки панели настроек: заголовки разделов, переключатели, строки списков.</summary>
-    private sealed partial class aq
+    private sealed partial class SettingsRows
     {
         public AppSettings s = null!;
-        public MainWindow nb = null!;
+        public MainWindow owner = null!;
         /// <summary>Колонка, в которую сейчас кладутся строки.</summary>
         public StackPanel host = null!;
 
@@ -31,7 +31,7 @@ public partial class MainWindow
                 App.Current.SetFabVisible(true);
                 // Deferred so the click handler that called this, including its Settings.Touch,
                 // finishes before the panel is rebuilt.
-                nb.Dispatcher.BeginInvoke(new Action(nb.BuildSettings));
+                owner.Dispatcher.BeginInvoke(new Action(owner.BuildSettings));
             }
         }
 
@@ -44,13 +44,13 @@ public partial class MainWindow
         internal void SetHideJunk(bool v)
         {
             s.HideJunk = v;
-            nb.Tracker.Refresh();
+            owner.Tracker.Refresh();
         }
 
         internal void OpenUpdates()
         {
-            nb.SettingsPopup.IsOpen = false;
-            nb.ShowUpdateWindow();
+            owner.SettingsPopup.IsOpen = false;
+            owner.ShowUpdateWindow();
         }
 
         /// <summary>
@@ -61,8 +61,8 @@ public partial class MainWindow
         {
             s.Exclusions.Remove(exclusion);
             Settings.Touch();
-            nb.Tracker.Refresh();
-            nb.BuildSettings();
+            owner.Tracker.Refresh();
+            owner.BuildSettings();
         }
 
         /// <summary>Заголовок раздела прописными буквами.</summary>
@@ -73,7 +73,7 @@ public partial class MainWindow
                 Text = title.ToUpperInvariant(),
                 FontSize = 11,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = (Brush)nb.FindResource("TextFillColorTertiaryBrush"),
+                Foreground = (Brush)owner.FindResource("TextFillColorTertiaryBrush"),
                 Margin = new Thickness(0, first ? 0 : 14, 0, 6),
             });
         }
@@ -123,7 +123,7 @@ public partial class MainWindow
             {
                 Content = "✕",
                 ToolTip = removeTip,
-                Style = (Style)nb.FindResource("DangerIconButton"),
+                Style = (Style)owner.FindResource("DangerIconButton"),
                 VerticalAlignment = VerticalAlignment.Center,
             };
             removeButton.Click += (_, _) => remove();
@@ -136,8 +136,8 @@ public partial class MainWindow
                 Padding = new Thickness(8, 5, 6, 5),
                 Margin = new Thickness(0, 0, 0, 4),
                 CornerRadius = new CornerRadius(5),
-                Background = (Brush)nb.FindResource("RowBrush"),
-                BorderBrush = (Brush)nb.FindResource("CardStrokeColorDefaultBrush"),
+                Background = (Brush)owner.FindResource("RowBrush"),
+                BorderBrush = (Brush)owner.FindResource("CardStrokeColorDefaultBrush"),
                 BorderThickness = new Thickness(1),
             });
         }
@@ -148,7 +148,7 @@ public partial class MainWindow
             Text = text,
             FontSize = 11.5,
             TextWrapping = TextWrapping.Wrap,
-            Foreground = (Brush)nb.FindResource("TextFillColorTertiaryBrush"),
+            Foreground = (Brush)owner.FindResource("TextFillColorTertiaryBrush"),
         };
     }
 

@@ -94,15 +94,13 @@ public partial class MainWindow : FluentWindow, ITileHost
         MonitorInfo screen = _railOn ? DockMonitor() : Monitors.FromWindow(_hwnd);
         HoverPreview preview = EnsureHoverPreview();
         WindowItem item = demo.Item;
-        int anchorX = 0, anchorY = 0;
-        MonitorInfo monitor = screen;
-        bool bottom = Settings.Current.Dock != "Bottom";
+        bool top = Settings.Current.Dock != "Bottom";
         // The setting is clamped to 30–90 percent and turned into a fraction, so 65 gives 0.65.
         double factor = Math.Clamp(Settings.Current.HoverPreviewSize, 30, 90) / 100.0;
         RECT? target = _railOn ? _target : null;
-        preview.ShowFor(item, null, anchorX, anchorY, monitor, bottom, factor, target, edge);
+        preview.ShowFor(item, null, 0, 0, screen, top, factor, target, edge);
         // The slider popup is raised back to topmost without moving, sizing or activating it.
-        Win32.SetWindowPos(source.Handle, Win32.HWND_TOPMOST, 0, 0, 0, 0, 0x0010 | 0x0002 | 0x0001);
+        Win32.SetWindowPos(source.Handle, Win32.HWND_TOPMOST, 0, 0, 0, 0, Win32.SWP_NOACTIVATE | Win32.SWP_NOMOVE | Win32.SWP_NOSIZE);
 
         // Демо живёт недолго: по таймеру окно уходит само.
         _sizeDemoTimer.Stop();
@@ -148,7 +146,7 @@ public partial class MainWindow : FluentWindow, ITileHost
             return;
         }
         // This is a polling check, so it acts only while the left or right button is held down.
-        if (!Win32.IsKeyDown(0x01) && !Win32.IsKeyDown(0x02))  // левая и правая кнопки мыши
+        if (!Win32.IsKeyDown(Win32.VK_LBUTTON) && !Win32.IsKeyDown(Win32.VK_RBUTTON))  // левая и правая кнопки мыши
         {
             return;
         }
@@ -212,16 +210,16 @@ public partial class MainWindow : FluentWindow, ITileHost
         {
             switch ((int)wParam)
             {
-                case 0x01:                        // ABN_POSCHANGED — с другими панелями что-то сдвинули
+                case AppBar.ABN_POSCHANGED:       // с другими панелями что-то сдвинули
                     // Deferred so the reaction runs after this notification has returned.
                     Dispatcher.BeginInvoke(OnAppBarsMoved);
                     break;
-                case 0x02:                        // ABN_FULLSCREENAPP — полноэкранное окно заняло монитор
+                case AppBar.ABN_FULLSCREENAPP:    // полноэкранное окно заняло монитор
                     // A non-zero lParam means a full-screen window opened on the monitor, so the
                     // rail drops to the bottom; zero restores it to topmost. The flags keep
                     // position, size and activation unchanged.
                     Win32.SetWindowPos(_hwnd, lParam != 0 ? Win32.HWND_BOTTOM : Win32.HWND_TOPMOST, 0, 0, 0, 0,
-                        0x0010 | 0x0002 | 0x0001);
+                        Win32.SWP_NOACTIVATE | Win32.SWP_NOMOVE | Win32.SWP_NOSIZE);
                     break;
             }
             return 0;
@@ -243,31 +241,31 @@ public partial class MainWindow : FluentWindow, ITileHost
 
         switch (msg)
         {
-            case 0x0084:                          // WM_NCHITTEST: тонкий край рельсы реагирует на перетаскивание
+            case WM_NCHITTEST:                    // тонкий край рельсы реагирует на перетаскивание
                 Win32.GetWindowRect(hwnd, out RECT w);
                 // The high word of lParam is the screen Y. Casting through short keeps its sign,
                 // so monitors above the primary give negative values such as -300 instead of about
                 // 65236.
-                short cy = (short)((long)lParam >> 16);
+                short cursorY = (short)((long)lParam >> 16);
                 // The grip is 6 DIP converted to device pixels, for example 9 px at 150% scaling.
-                int grip = (int)(6 * VisualTreeHelper.GetDpi(this).DpiScaleY);
+                int grip = (int)(DockGrip * VisualTreeHelper.GetDpi(this).DpiScaleY);
                 bool topEdge = Settings.Current.Dock == "Top";
                 // With a top dock the grip is the bottom edge; otherwise it is the top edge.
                 // Either way it is the edge facing the screen's working area.
-                bool onGrip = topEdge ? w.Bottom - cy <= grip : cy - w.Top <= grip;
+                bool onGrip = topEdge ? w.Bottom - cursorY <= grip : cursorY - w.Top <= grip;
                 handled = true;
                 // The grip reports a resize border so Windows runs the drag; everywhere else is
                 // ordinary client area.
-                return new nint(onGrip ? topEdge ? HTBOTTOM : HTTOP : 1);   // 1 — HTCLIENT
-            case 0x0006:                          // WM_ACTIVATE — ABM_ACTIVATE
+                return new nint(onGrip ? topEdge ? HTBOTTOM : HTTOP : HTCLIENT);
+            case WM_ACTIVATE:
                 // The shell is told about activation and position changes so it can keep panel
                 // order in step.
-                AppBar.Notify(hwnd, 6);
+                AppBar.Notify(hwnd, AppBar.ABM_ACTIVATE);
                 break;
-            case 0x0047:                          // WM_WINDOWPOSCHANGED — ABM_WINDOWPOSCHANGED
-                AppBar.Notify(hwnd, 9);
+            case WM_WINDOWPOSCHANGED:
+                AppBar.Notify(hwnd, AppBar.ABM_WINDOWPOSCHANGED);
                 break;
-            case 0x007E:                          // WM_DISPLAYCHANGE
+            case WM_DISPLAYCHANGE:
                 if (IsShown)
                 {
                     // Deferred so placement uses the monitor layout after the change.
@@ -307,7 +305,7 @@ public partial class MainWindow : FluentWindow, ITileHost
 
         // Null until the first Column call, which must come before any rows are added.
         StackPanel host = null;     // в какую колонку кладутся строки
-        var rows = new aq { s = s, nb = this };
+        var rows = new SettingsRows { s = s, owner = this };
         void Column(int n, int span = 1)
         {
             // Column numbers fold onto the columns that exist, so with one column every group

@@ -27,7 +27,7 @@ namespace TallaFen.Views;
 public partial class MainWindow : FluentWindow, ITileHost
 {
     private readonly TallaFen.Services.StripFit _stripFit = new();
-    private readonly List<(FrameworkElement el, Panel parent, int idx, Thickness pad, double height, HorizontalAlignment hAlign)> _inMenu = new();
+    private readonly List<(FrameworkElement el, Panel parent, int idx, Thickness margin, double width, HorizontalAlignment hAlign)> _inMenu = new();
     private readonly DispatcherTimer _hoverTimer = new();
     private readonly DispatcherTimer _livePeekTimer = new();
     private readonly DispatcherTimer _sizeDemoTimer = new() { Interval = TimeSpan.FromSeconds(2) };
@@ -88,7 +88,7 @@ public partial class MainWindow : FluentWindow, ITileHost
         _hwnd = new System.Windows.Interop.WindowInteropHelper(this).EnsureHandle();
         System.Windows.Interop.HwndSource.FromHwnd(_hwnd)?.AddHook(WndProc);
         // ORs one extended-style bit into the current style, so the other bits are kept.
-        Win32.SetWindowLongPtr(_hwnd, Win32.GWL_EXSTYLE, new IntPtr(Win32.GetExStyle(_hwnd) | 0x80));
+        Win32.SetWindowLongPtr(_hwnd, Win32.GWL_EXSTYLE, new IntPtr(Win32.GetExStyle(_hwnd) | Win32.WS_EX_TOOLWINDOW));
         _snapshots = new(() => Tracker.Windows);
         WindowTile.AspectBeforeFit = _stripFit.AspectBefore;
         // With several tracked windows of the same app, the tile gets null and no snapshot. Tray
@@ -183,7 +183,7 @@ public partial class MainWindow : FluentWindow, ITileHost
         _noSlide = reason == ShowReason.Corner;
         // Start offset is 70 DIP scaled to the monitor, for example 105 px at scale 1.5. Only 'L'
         // makes it negative; any other side starts to the right.
-        int offset = _noSlide ? 0 : (int)(70 * monitor.Scale) * (side == 'L' ? -1 : 1);
+        int offset = _noSlide ? 0 : (int)(SlideDistance * monitor.Scale) * (side == 'L' ? -1 : 1);
         _target = target;
 
         Win32.SetWindowPos(_hwnd, IntPtr.Zero,
@@ -228,12 +228,12 @@ public partial class MainWindow : FluentWindow, ITileHost
         _watch.Stop();
         AppLog.Info($"Скрытие{(side.HasValue ? $" к краю {side}." : ".")}");
         EdgeFrame.BorderBrush = Brushes.Transparent;
-        char s = side ?? _side;
+        char hideSide = side ?? _side;
         Win32.GetWindowRect(_hwnd, out var rect);
         double scale = VisualTreeHelper.GetDpi(this).DpiScaleX;
         // Uses the window's current DPI instead of a monitor's scale. _noSlide from the last show
         // also makes a corner-shown window vanish in place.
-        int offset = _noSlide ? 0 : (int)(70 * scale) * (s == 'L' ? -1 : 1);
+        int offset = _noSlide ? 0 : (int)(SlideDistance * scale) * (hideSide == 'L' ? -1 : 1);
         Slide(rect.Left, rect.Left + offset, rect.Top, () =>
         {
             // IsShown drops only here, after the slide ends. Until then, _hiding blocks a second
@@ -313,17 +313,17 @@ public partial class MainWindow : FluentWindow, ITileHost
 
     private static Win32.RECT TargetRect(MonitorInfo monitor)
     {
-        var w = monitor.Work;
-        var p = Settings.Current.Window;
+        var work = monitor.Work;
+        var placement = Settings.Current.Window;
         double x, y, width, height;
         // A saved placement is used only when both fractions exceed 0.1. Otherwise the default is
         // 80%×82% of the work area, centred.
-        if (p != null && p.W > 0.1 && p.H > 0.1)
+        if (placement != null && placement.W > 0.1 && placement.H > 0.1)
         {
-            x = p.X;
-            y = p.Y;
-            width = Math.Min(p.W, 1);
-            height = Math.Min(p.H, 1);
+            x = placement.X;
+            y = placement.Y;
+            width = Math.Min(placement.W, 1);
+            height = Math.Min(placement.H, 1);
         }
         else
         {
@@ -332,16 +332,16 @@ public partial class MainWindow : FluentWindow, ITileHost
             x = (1 - width) / 2;
             y = (1 - height) / 2;
         }
-        int left = w.Left + (int)(x * w.Width);
-        int top = w.Top + (int)(y * w.Height);
+        int left = work.Left + (int)(x * work.Width);
+        int top = work.Top + (int)(y * work.Height);
         // The window is never smaller than 440×320 DIP, for example 550×400 px at scale 1.25. The
         // clamps below keep it inside the work area, and the final Min crops it when the minimum
         // is larger than the area.
-        int wPx = Math.Max((int)(440 * monitor.Scale), (int)(width * w.Width));
-        int hPx = Math.Max((int)(320 * monitor.Scale), (int)(height * w.Height));
-        left = Math.Clamp(left, w.Left, Math.Max(w.Left, w.Right - wPx));
-        top = Math.Clamp(top, w.Top, Math.Max(w.Top, w.Bottom - hPx));
-        return new Win32.RECT(left, top, left + Math.Min(wPx, w.Width), top + Math.Min(hPx, w.Height));
+        int wPx = Math.Max((int)(440 * monitor.Scale), (int)(width * work.Width));
+        int hPx = Math.Max((int)(320 * monitor.Scale), (int)(height * work.Height));
+        left = Math.Clamp(left, work.Left, Math.Max(work.Left, work.Right - wPx));
+        top = Math.Clamp(top, work.Top, Math.Max(work.Top, work.Bottom - hPx));
+        return new Win32.RECT(left, top, left + Math.Min(wPx, work.Width), top + Math.Min(hPx, work.Height));
     }
 
     /// <summary>Запоминает, где лежит переключатель — положение самого окна.</summary>
@@ -351,16 +351,16 @@ public partial class MainWindow : FluentWindow, ITileHost
         if (_hwnd == IntPtr.Zero || !IsShown || _hiding || Docked) return;
         Win32.GetWindowRect(_hwnd, out var r);
         var monitor = Monitors.FromWindow(_hwnd);
-        var w = monitor.Work;
+        var work = monitor.Work;
         // Stored as fractions of the work area, so TargetRect can apply it to another monitor. For
         // example, left 480 on a 1920-wide area starting at 0 gives X = 0.25.
         Settings.Current.Window = new Placement
         {
             Device = monitor.Device,
-            X = (double)(r.Left - w.Left) / w.Width,
-            Y = (double)(r.Top - w.Top) / w.Height,
-            W = (double)r.Width / w.Width,
-            H = (double)r.Height / w.Height
+            X = (double)(r.Left - work.Left) / work.Width,
+            Y = (double)(r.Top - work.Top) / work.Height,
+            W = (double)r.Width / work.Width,
+            H = (double)r.Height / work.Height
         };
         Settings.Touch();
     }
@@ -414,7 +414,7 @@ public partial class MainWindow : FluentWindow, ITileHost
         double scale = VisualTreeHelper.GetDpi(this).DpiScaleX;
         // The window plus a 32 DIP band counts as near. Inside the band but outside the window,
         // the edge frame lights as a warning.
-        int margin = (int)(32 * scale);
+        int margin = (int)(Zone * scale);
 
         bool inside = win.Contains(cursor.X, cursor.Y);
         bool near = new Win32.RECT(win.Left - margin, win.Top - margin, win.Right + margin, win.Bottom + margin)
@@ -442,9 +442,9 @@ public partial class MainWindow : FluentWindow, ITileHost
         {
             if (_grace != null)
             {
-                var g = _grace.Value;
+                var grace = _grace.Value;
                 double dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
-                if (Math.Sqrt(Math.Pow(cursor.X - g.X, 2) + Math.Pow(cursor.Y - g.Y, 2)) < 260 * dpi) return;
+                if (Math.Sqrt(Math.Pow(cursor.X - grace.X, 2) + Math.Pow(cursor.Y - grace.Y, 2)) < GraceRadius * dpi) return;
                 _grace = null;
             }
             else return;

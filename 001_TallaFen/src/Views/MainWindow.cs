@@ -547,7 +547,7 @@ public partial class MainWindow
         {
             // The dragged tile itself is skipped, as are tiles without a slot or whose slot does
             // not contain the cursor.
-            if (other == (UIElement)tile || Tiles.SlotOf(other) is not { } rect || !rect.Contains(point))
+            if (other == tile || Tiles.SlotOf(other) is not { } rect || !rect.Contains(point))
                 continue;
             var index = ordered.IndexOf(other);
             // The index is taken before the dragged tile is removed. If the tile was ahead of the

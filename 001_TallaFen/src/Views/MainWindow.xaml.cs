@@ -72,8 +72,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, ITileHost
     {
         get
         {
-            string dock = Settings.Current.Dock;
-            return dock is "Top" or "Bottom";
+            return Settings.Current.Dock is "Top" or "Bottom";
         }
     }
 
@@ -394,7 +393,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, ITileHost
         }
         _stripWidth = wanted < _target.Width ? wanted : 0;
         if (wanted != rect.Width)
-            Win32.SetWindowPos(_hwnd, nint.Zero, 0, 0, wanted, rect.Height, 0x0016);
+            Win32.SetWindowPos(_hwnd, nint.Zero, 0, 0, wanted, rect.Height, Win32.SWP_NOACTIVATE | Win32.SWP_NOZORDER | Win32.SWP_NOMOVE);
     }
 
     private void RefreshStrip()
@@ -427,9 +426,9 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, ITileHost
         if (!over && _hoverTile != tile) return;
         _hoverTile = over ? tile : null;
         // Leaving waits LeaveDelay ms. Moving between tiles while the preview is already up
-        // switches after SlideDistance ms. A first hover waits 300 ms.
+        // switches after 70 ms. A first hover waits 300 ms.
         int delay = !over ? LeaveDelay
-            : _hoverPreview is { IsVisible: true } ? SlideDistance
+            : _hoverPreview is { IsVisible: true } ? 70
             : 300;
         StartHoverTimer(delay);
     }
@@ -506,7 +505,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, ITileHost
             _livePeekTimer.Stop();
             EndLivePeek();
             // Leaving the preview without reaching a tile hides it after a short delay.
-            if (_hoverTile is null) StartHoverTimer(SlideDistance);
+            if (_hoverTile is null) StartHoverTimer(70);
         };
         preview.Clicked += item => {
             AppLog.Info($"Клик по большому превью: «{item.Title}» ({item.App}).");
@@ -538,7 +537,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, ITileHost
             Parking.Reveal(hwnd, true);
             int result = Win32.DwmpActivateLivePreview(
                 1, hwnd, nint.Zero, 1, nint.Zero);
-            if (result == 0) { _livePeek = hwnd; return; }
+            if (result == Win32.S_OK) { _livePeek = hwnd; return; }
         }
         catch (Exception ex)
         {
