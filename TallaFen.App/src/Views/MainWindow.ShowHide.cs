@@ -443,8 +443,7 @@ public partial class MainWindow : FluentWindow, ITileHost
             if (_grace != null)
             {
                 var grace = _grace.Value;
-                double dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
-                if (Math.Sqrt(Math.Pow(cursor.X - grace.X, 2) + Math.Pow(cursor.Y - grace.Y, 2)) < GraceRadius * dpi) return;
+                if (Math.Sqrt(Math.Pow(cursor.X - grace.X, 2) + Math.Pow(cursor.Y - grace.Y, 2)) < GraceRadius * scale) return;
                 _grace = null;
             }
             else return;
